@@ -1,0 +1,11 @@
+namespace DalmeTia.Core.Enums;
+
+/// <summary>
+/// Prefix is the zero value, yet NumberingRule defaults to Suffix.
+/// </summary>
+public enum RuleInsertPosition
+{
+    Prefix,
+    Suffix,
+    Custom
+}
