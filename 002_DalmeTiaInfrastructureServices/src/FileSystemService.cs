@@ -107,7 +107,7 @@ public sealed class FileSystemService : IFileSystemService
             {
                 FullPath = info.FullName,
                 Name = info.Name,
-                Kind = isDirectory ? FileSystemItemKind.Directory : FileSystemItemKind.File,
+                Kind = isDirectory ? FileSystemItemKind.Folder : FileSystemItemKind.File,
                 Extension = isDirectory ? null : info.Extension.ToLowerInvariant(),
                 Size = isDirectory ? null : ((FileInfo)info).Length,
                 DirectoryPath = directoryPath,
@@ -589,7 +589,7 @@ public sealed class FileSystemService : IFileSystemService
 
     private static void SortItems(List<FileSystemItem> items, QueryOptions options)
     {
-        var descending = options.SortDirection == SortDirection.Desc;
+        var descending = options.SortDirection == SortDirection.Descending;
 
         var comparer = options.SortField switch
         {

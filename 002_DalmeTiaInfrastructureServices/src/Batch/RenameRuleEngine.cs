@@ -182,13 +182,13 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
 
     private static long AdvanceNumbering(NumberingRule rule, FileSystemItem item, Dictionary<NumberingRule, NumberingSequence> state)
     {
-        // Reset kinds other than PerDirectory and PerFormat share one empty key, so their counter
-        // never resets. The PerFormat key is compared ignoring case, so ".JPG" and ".jpg" share a
+        // Reset kinds other than PerFolder and PerExtension share one empty key, so their counter
+        // never resets. The PerExtension key is compared ignoring case, so ".JPG" and ".jpg" share a
         // count.
         var groupKey = rule.Reset switch
         {
-            NumberingResetKind.PerDirectory => item.DirectoryPath ?? Path.GetDirectoryName(item.FullPath) ?? string.Empty,
-            NumberingResetKind.PerFormat => item.Extension ?? string.Empty,
+            NumberingResetKind.PerFolder => item.DirectoryPath ?? Path.GetDirectoryName(item.FullPath) ?? string.Empty,
+            NumberingResetKind.PerExtension => item.Extension ?? string.Empty,
             _ => string.Empty,
         };
 
@@ -221,7 +221,7 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
     {
         // Example: 7 with Digits 3 gives "007"; a negative Digits pads nothing. Values below 1
         // have no letter or Roman form, so they stay decimal.
-        if (style == NumberingStyle.None || value < 1)
+        if (style == NumberingStyle.Decimal || value < 1)
         {
             return value.ToString().PadLeft(Math.Max(0, digits), '0');
         }
@@ -231,8 +231,8 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
         // only to the decimal form.
         return style switch
         {
-            NumberingStyle.UpperLatin or NumberingStyle.LowerLatin
-                => ToAlpha(value, upper: style == NumberingStyle.UpperLatin),
+            NumberingStyle.UpperAlpha or NumberingStyle.LowerAlpha
+                => ToAlpha(value, upper: style == NumberingStyle.UpperAlpha),
             _ when value > 3999 => value.ToString(),
             NumberingStyle.UpperRoman => ToRoman((int)value),
             _ => ToRoman((int)value).ToLowerInvariant(),
@@ -566,7 +566,7 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
         }
 
         // Keyword scopes ignore StartIndex, Length, FromEnd and KeepOnly.
-        if (rule.Scope != RemoveKeywordScope.Positional)
+        if (rule.Scope != RemoveKeywordScope.Range)
         {
             return ApplyRemoveByKeyword(main, rule);
         }
@@ -601,7 +601,7 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
         var comparison = rule.KeywordCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         switch (rule.Scope)
         {
-            case RemoveKeywordScope.AllOccurrences:
+            case RemoveKeywordScope.KeywordOnly:
                 var builder = new StringBuilder(main.Length);
                 var searchStart = 0;
                 while (true)
@@ -620,19 +620,19 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
                 }
                 return builder.ToString();
 
-            case RemoveKeywordScope.FromKeywordToEnd:
+            case RemoveKeywordScope.BeforeKeyword:
             {
                 var found = main.IndexOf(rule.Keyword, comparison);
                 return found < 0 ? main : main.Substring(found);
             }
 
-            case RemoveKeywordScope.BeforeKeyword:
+            case RemoveKeywordScope.AfterKeyword:
             {
                 var found = main.IndexOf(rule.Keyword, comparison);
                 return found < 0 ? main : main.Substring(0, found);
             }
 
-            case RemoveKeywordScope.AfterKeyword:
+            case RemoveKeywordScope.ThroughKeyword:
             {
                 var found = main.IndexOf(rule.Keyword, comparison);
                 return found < 0 ? main : main.Substring(found + rule.Keyword.Length);
@@ -698,10 +698,10 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
 
                 return builder.ToString();
             }
-            case CaseConversionKind.Capitalize:
+            case CaseConversionKind.Sentence:
                 // Everything after the first character is lowercased.
                 return char.ToUpperInvariant(text[0]) + text.Substring(1).ToLowerInvariant();
-            case CaseConversionKind.Invert:
+            case CaseConversionKind.Toggle:
             {
                 var chars = text.ToCharArray();
                 for (var i = 0; i < chars.Length; i++)

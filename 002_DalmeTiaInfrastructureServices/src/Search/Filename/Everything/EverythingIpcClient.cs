@@ -160,7 +160,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
         CancellationToken cancellationToken = default)
     {
         // CancellationToken.None makes the task always run, so cancellation comes back as a
-        // Canceled status rather than as a canceled task.
+        // Cancelled status rather than as a canceled task.
         return Task.Run(() => QuerySync(text, scope, maxResults, cancellationToken), CancellationToken.None);
     }
 
@@ -175,7 +175,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
         if (maxResults <= 0 || string.IsNullOrWhiteSpace(text))
             return EverythingQueryResult.Empty(false);
         if (cancellationToken.IsCancellationRequested)
-            return EverythingQueryResult.Failure(EverythingQueryStatus.Canceled);
+            return EverythingQueryResult.Failure(EverythingQueryStatus.Cancelled);
 
         var acquired = false;
         try
@@ -201,7 +201,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
 
             // Success is returned only for a non-null, non-empty buffer.
             if (!TryParseReply(buffer!, out var parsed))
-                return EverythingQueryResult.Failure(EverythingQueryStatus.MalformedReply);
+                return EverythingQueryResult.Failure(EverythingQueryStatus.ParseFailed);
 
             // Take runs after the scope filter, so maxResults limits the filtered rows. Everything
             // may return maxResults rows that mostly fail the filter, which yields fewer results.
@@ -231,12 +231,12 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
         }
         catch (OperationCanceledException)
         {
-            return EverythingQueryResult.Failure(EverythingQueryStatus.Canceled);
+            return EverythingQueryResult.Failure(EverythingQueryStatus.Cancelled);
         }
         catch
         {
-            // Any other exception during the query is reported as MalformedReply.
-            return EverythingQueryResult.Failure(EverythingQueryStatus.MalformedReply);
+            // Any other exception during the query is reported as ParseFailed.
+            return EverythingQueryResult.Failure(EverythingQueryStatus.ParseFailed);
         }
         finally
         {
@@ -252,7 +252,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
     {
         buffer = null;
         if (cancellationToken.IsCancellationRequested)
-            return EverythingQueryStatus.Canceled;
+            return EverythingQueryStatus.Cancelled;
 
         lock (_replySync)
         {
@@ -278,8 +278,8 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
         // clears the buffer.
         if (!_replyEvent.WaitOne(ReplyTimeoutMilliseconds))
             return cancellationToken.IsCancellationRequested
-                ? EverythingQueryStatus.Canceled
-                : EverythingQueryStatus.ReplyTimeout;
+                ? EverythingQueryStatus.Cancelled
+                : EverythingQueryStatus.Timeout;
 
         lock (_replySync)
         {
@@ -289,7 +289,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
         // Distinguish an accepted empty target result table from an accepted reply
         // whose payload could not be retained.
         return buffer == null || buffer.Length == 0
-            ? EverythingQueryStatus.MalformedReply
+            ? EverythingQueryStatus.ParseFailed
             : EverythingQueryStatus.Success;
     }
 
@@ -562,7 +562,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
         {
             FullPath = fullPath,
             Name = name,
-            Kind = isDirectory ? FileSystemItemKind.Directory : FileSystemItemKind.File,
+            Kind = isDirectory ? FileSystemItemKind.Folder : FileSystemItemKind.File,
             Extension = isDirectory ? null : System.IO.Path.GetExtension(fullPath).ToLowerInvariant(),
             DirectoryPath = System.IO.Directory.GetParent(fullPath)?.FullName,
             IsHidden = false,
