@@ -142,6 +142,9 @@ internal static class Program
         }
 
         List<IntPtr> childPidls = new();
+        // Each child ID points into its file PIDL, so those stay alive until the data object is
+        // made and used; the finally block frees them.
+        List<IntPtr> filePidls = new();
         IntPtr dataObject = IntPtr.Zero;
         try
         {
@@ -156,7 +159,7 @@ internal static class Program
                     }
                     var iid = IID_IShellFolder;
                     int hr = SHBindToParent(filePidl, ref iid, out var psf, out var child);
-                    ILFree(filePidl);
+                    filePidls.Add(filePidl);
                     if (hr != S_OK)
                     {
                         Console.Error.WriteLine($"SHBindToParent 失败 0x{hr:X8} {file}");
@@ -212,6 +215,7 @@ internal static class Program
         finally
         {
             if (dataObject != IntPtr.Zero) Marshal.Release(dataObject);
+            foreach (var filePidl in filePidls) ILFree(filePidl);
             ILFree(folderPidl);
         }
     }

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using DalmeTia.Core.Abstractions;
 using DalmeTia.Core.Abstractions.FolderSize;
+using DalmeTia.Core.Storage;
 using Microsoft.Extensions.Logging;
 
 namespace DalmeTia.Infrastructure.Services.FolderSize;
@@ -14,7 +15,7 @@ namespace DalmeTia.Infrastructure.Services.FolderSize;
 public sealed class FolderSizeService : IFolderSizeService
 {
     /// <summary>缓存文件名。</summary>
-    public const string CacheFileName = "folder-sizes.json";
+    public const string CacheFileName = CacheLayout.FolderSizeFileName;
 
     private readonly IMetaDataLocationProvider _locations;
     private readonly ILogger<FolderSizeService> _logger;

@@ -13,7 +13,19 @@ using DalmeTia.App.Services.Thumbnail;
 using DalmeTia.App.ViewModels;
 using DalmeTia.App.Views;
 using DalmeTia.Core.Abstractions;
+using DalmeTia.Core.Abstractions.Batch;
+using DalmeTia.Core.Abstractions.FolderSize;
 using DalmeTia.Core.Abstractions.Navigation;
+using DalmeTia.Core.Abstractions.Search;
+using DalmeTia.Core.Abstractions.Tags;
+using DalmeTia.Infrastructure.Services;
+using DalmeTia.Infrastructure.Services.Batch;
+using DalmeTia.Infrastructure.Services.FolderSize;
+using DalmeTia.Infrastructure.Services.Links;
+using DalmeTia.Infrastructure.Services.Search;
+using DalmeTia.Infrastructure.Services.Search.Filename;
+using DalmeTia.Infrastructure.Services.Search.Filename.Everything;
+using DalmeTia.Infrastructure.Services.Tags;
 
 namespace DalmeTia.App.DependencyInjection;
 
@@ -82,6 +94,25 @@ public static class ServiceCollectionExtensions
         services.AddTransient<BatchViewModel>();
         services.AddTransient<BatchWindow>();
 
+        return services;
+    }
+
+    /// <summary>
+    /// The Core and Infrastructure services the view models take. Logging is added by the caller.
+    /// </summary>
+    public static IServiceCollection AddInfrastructure(this IServiceCollection services)
+    {
+        services.AddSingleton<IFileSystemService, FileSystemService>();
+        services.AddSingleton<IBookmarkService>(_ => new BookmarkService(AppPaths.BookmarksFilePath));
+        services.AddSingleton<IFolderSizeService, FolderSizeService>();
+        services.AddSingleton<IFileTagService, FileTagService>();
+        services.AddSingleton<LinkService>();
+        services.AddSingleton<IRenameRuleEngine>(sp => new RenameRuleEngine(sp.GetRequiredService<IFileSystemService>()));
+        // A singleton, so the undo stack outlives each batch window.
+        services.AddSingleton<IBatchFileService, BatchFileService>();
+        services.AddSingleton<IEverythingClient, EverythingIpcClient>();
+        services.AddSingleton<IFilenameSearchService, FilenameSearchService>();
+        services.AddSingleton<ISearchService, SearchService>();
         return services;
     }
 }

@@ -4,6 +4,8 @@ using System.Windows.Media;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 using DalmeTia.App.Services.Background;
+using DalmeTia.App.Services.Theming;
+using NativeBackdrop = DalmeTia.Infrastructure.Native.BlurGlassBackdrop;
 
 namespace DalmeTia.App.Services;
 

@@ -1142,7 +1142,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
                 var fallbackReason = string.Empty;
 
                 // 交给首选复制引擎执行（FastCopy/TeraCopy）；失败/未配置时回退内置实现
-                if (CopyEngineService.PreferredPasteEngine != PreferredCopyEngine.BuiltIn)
+                if (CopyEngineService.PreferredPasteEngine != CopyEngineKind.None)
                 {
                     delegated = CopyEngineService.TryPreferred(
                         others, CurrentPath!, isMove, out engineName, out fallbackReason);
@@ -1407,7 +1407,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         }
 
         // 交给首选复制引擎执行（FastCopy/TeraCopy）；失败/未配置时回退内置实现
-        if (CopyEngineService.PreferredPasteEngine != PreferredCopyEngine.BuiltIn)
+        if (CopyEngineService.PreferredPasteEngine != CopyEngineKind.None)
         {
             if (CopyEngineService.TryPreferred(
                     sources, destinationFolder, isMove, out var engineName, out var error))
@@ -1945,7 +1945,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>格式化字节大小为人类可读的文字。</summary>
-    private static string FormatByteSize(long bytes)
+    internal static string FormatByteSize(long bytes)
     {
         // Examples: 1023 gives "1023 B", 1536 gives "1.5 KB" and 1048576 gives "1 MB". Sizes stop
         // at PB, and "0.#" keeps at most one decimal.
@@ -1967,7 +1967,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     // ---------------------------------------------------------------
 
     /// <summary>颜色方案：标记颜色 → 颜色名（菜单文字）+ 十六进制串。</summary>
-    private static readonly (FileTagColor Color, string Name, string Hex)[] TagColors =
+    internal static readonly (FileTagColor Color, string Name, string Hex)[] TagColors =
     {
         (FileTagColor.Red, "红", "#E5484D"),
         (FileTagColor.Orange, "橙", "#F76B15"),
@@ -2080,7 +2080,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         try
         {
             var paths = SelectedItems.Select(i => i.FullPath).ToList();
-            var result = await _fileSystem.DeleteAsync(paths, DeleteMode.Recycle);
+            var result = await _fileSystem.DeleteAsync(paths, DeleteMode.RecycleBin);
 
             // CompletedPaths 是成功移入回收站的子集，正是撤销栈需要记录的信息；
             // 未提供时按整体成败推断。

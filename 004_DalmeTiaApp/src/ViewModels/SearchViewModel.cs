@@ -114,7 +114,7 @@ public partial class SearchViewModel : ObservableObject, IDisposable
     /// <summary>
     /// 当前范围是否为具体驱动器（显示驱动器下拉框）。
     /// </summary>
-    public bool IsSpecificDriveScope => ScopeKind == SearchScopeKind.SpecificDrive;
+    public bool IsSpecificDriveScope => ScopeKind == SearchScopeKind.SpecificDrives;
 
     /// <summary>
     /// 当前范围是否为自定义文件夹（显示文件夹选择）。
@@ -281,7 +281,7 @@ public partial class SearchViewModel : ObservableObject, IDisposable
             case SearchScopeKind.AllDrives:
                 return SearchScope.AllDrives();
 
-            case SearchScopeKind.SpecificDrive:
+            case SearchScopeKind.SpecificDrives:
                 if (SelectedDrive is null)
                 {
                     StatusText = "请先选择要检索的驱动器。";
@@ -459,7 +459,7 @@ public partial class SearchViewModel : ObservableObject, IDisposable
 
         // Retries loading the drive list when it is still empty, for example after InitializeAsync
         // failed or was not called.
-        if (value == SearchScopeKind.SpecificDrive && Drives.Count == 0)
+        if (value == SearchScopeKind.SpecificDrives && Drives.Count == 0)
         {
             _ = LoadDrivesAsync();
         }

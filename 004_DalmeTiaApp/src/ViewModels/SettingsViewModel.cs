@@ -17,6 +17,7 @@ using DalmeTia.App.Services.Blur;
 using DalmeTia.App.Services.Shell;
 using DalmeTia.App.Services.Storage;
 using DalmeTia.App.Services.SystemRegistration;
+using DalmeTia.App.Services.Theming;
 using DalmeTia.App.Services.Thumbnail;
 using DalmeTia.Core.Abstractions.FolderSize;
 using DalmeTia.Core.Abstractions.Search;
@@ -68,9 +69,9 @@ public partial class SettingsViewModel : ObservableObject
     public IReadOnlyList<SortFieldOption> SortFieldOptions { get; } =
     [
         new(FileSortField.Name, "名称"),
-        new(FileSortField.LastModifiedAt, "修改日期"),
-        new(FileSortField.CreatedAt, "创建日期"),
-        new(FileSortField.SizeBytes, "大小"),
+        new(FileSortField.DateModified, "修改日期"),
+        new(FileSortField.DateCreated, "创建日期"),
+        new(FileSortField.Size, "大小"),
         new(FileSortField.ItemType, "类型"),
         new(FileSortField.Extension, "扩展名")
     ];

@@ -1153,9 +1153,9 @@ namespace DalmeTia.App.Views
                 DumpInventorySnapshot(inventorySnapshot, isSelection);
             }
 
-            // On a cache hit the local builder is still null, and only a non-null builder replaces
-            // _menuBuilder in ShowContextMenu.
-            ShowContextMenu(vm, finalNodes, builder, isSelection);
+            // On a cache hit the local builder is null and the cached builder, already in
+            // _menuBuilder, serves the menu's shell items and native submenus.
+            ShowContextMenu(vm, finalNodes, cacheHit ? _menuBuilder : builder, isSelection);
             e.Handled = true;
         }
 
@@ -1241,6 +1241,7 @@ namespace DalmeTia.App.Views
             _isExternalMenuBuilding = true;
             var folderPath = vm.CurrentPath;
             var previousStatus = vm.StatusText;
+            var menuShown = false;
             vm.IsContextMenuOpen = true;
 
             Mouse.OverrideCursor = Cursors.Wait;
@@ -1309,6 +1310,7 @@ namespace DalmeTia.App.Views
                     nativeItems.Count,
                     nodes.Count);
                 ShowContextMenu(vm, nodes, null, isSelection);
+                menuShown = true;
             }
             catch (Exception ex)
             {
@@ -1325,6 +1327,7 @@ namespace DalmeTia.App.Views
                     // The fallback leaves out static verbs and native items, so it cannot fail the
                     // same way again.
                     ShowContextMenu(vm, NormalizeSeparators(fallbackNodes), null, isSelection);
+                    menuShown = true;
                 }
             }
             finally
@@ -1336,6 +1339,12 @@ namespace DalmeTia.App.Views
                 if (buildVersion == _externalMenuBuildVersion)
                 {
                     _isExternalMenuBuilding = false;
+                    // A discarded result shows no menu, so no Closed event would clear the flag
+                    // that holds off this tab's auto-refresh.
+                    if (!menuShown)
+                    {
+                        vm.IsContextMenuOpen = false;
+                    }
                 }
             }
         }

@@ -15,10 +15,12 @@ using DalmeTia.App.Services.Background;
 using DalmeTia.App.Services.Blur;
 using DalmeTia.App.Services.Preview;
 using DalmeTia.App.Services.Shell;
+using DalmeTia.App.Services.Theming;
 using DalmeTia.App.ViewModels;
 using DalmeTia.Infrastructure.Services.Storage;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
+using NativeBackdrop = DalmeTia.Infrastructure.Native.BlurGlassBackdrop;
 using Grid = System.Windows.Controls.Grid;
 using Image = System.Windows.Controls.Image;
 using TextBlock = System.Windows.Controls.TextBlock;
@@ -187,6 +189,27 @@ public partial class MainWindow : FluentWindow
         Loaded += OnLoaded;
         // 窗口从后台切回前台时，对当前活动标签做一次刷新
         Activated += OnActivated;
+    }
+
+    /// <summary>
+    /// Runs once, after the window handle exists: applies the saved theme (it sets the native
+    /// backdrop) and restores both panes from the loaded session, or opens one default tab in each.
+    /// </summary>
+    private async void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        Loaded -= OnLoaded;
+        try
+        {
+            _themeService.Initialize(this, _restoredSession?.ThemeKey ?? "polar-day");
+            if (DataContext is WorkspaceViewModel workspace)
+            {
+                await workspace.RestoreAsync(_restoredSession);
+            }
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "[启动] 恢复会话失败");
+        }
     }
 
     protected override void OnSourceInitialized(EventArgs e)

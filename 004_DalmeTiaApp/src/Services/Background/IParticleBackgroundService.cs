@@ -1,14 +1,5 @@
 namespace DalmeTia.App.Services.Background;
 
-public enum ParticleKind
-{
-    None,
-    Spring,
-    Stars,
-    Autumn,
-    Winter
-}
-
 /// <summary>
 /// Subscribers learn of kind, theme and animation changes through events rather than by polling.
 /// </summary>

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Windows.Media.Imaging;
-using DalmeTia.Core.Abstractions.Icons;
 using DalmeTia.App.Services.Thumbnail;
 using DalmeTia.Infrastructure.Services;
 

@@ -18,7 +18,7 @@ public static class ShellMenuEnvironment
         string? shellExtensionsSignature = null)
     {
         // A non-selection counts as a background click for the handler signature.
-        var shellSignature = ShellContextMenuHandlerEnumerator.ComputeMenuSignature(selectedPaths, backgroundClick: !isSelection);
+        var shellSignature = ShellContextMenuHandlerEnumerator.ComputeMenuSignature(selectedPaths, isBackground: !isSelection);
         // Null values concatenate as empty, so a null folder and an empty folder give the same
         // signature.
         return string.Join("|", [

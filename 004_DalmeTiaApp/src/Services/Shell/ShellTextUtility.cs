@@ -19,4 +19,10 @@ public static class ShellTextUtility
         // Null and empty input are returned unchanged.
         return string.IsNullOrEmpty(text) ? text! : AccessSuffixRegex.Replace(text, string.Empty).TrimEnd();
     }
+
+    /// <summary>
+    /// 菜单显示文本：去掉尾缀访问键提示，再去掉单个 &amp; 标记（"&amp;&amp;" 还原为 "&amp;"）。
+    /// </summary>
+    public static string StripAccessKeys(string? text) =>
+        StripAccessSuffix(text ?? string.Empty).Replace("&&", "\u0001").Replace("&", string.Empty).Replace("\u0001", "&");
 }

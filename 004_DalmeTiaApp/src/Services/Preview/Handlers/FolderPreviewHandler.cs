@@ -19,7 +19,7 @@ public sealed class FolderPreviewHandler : IPreviewHandler
     /// Drives are previewed here as well, and plain files never are.
     /// </summary>
     public bool CanHandle(string path, FileSystemItemKind kind)
-        => kind is FileSystemItemKind.Directory or FileSystemItemKind.Drive;
+        => kind is FileSystemItemKind.Folder or FileSystemItemKind.Drive;
 
     public Task<FrameworkElement> CreatePreviewAsync(string path, CancellationToken cancellationToken)
     {

@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using DalmeTia.Core.Abstractions.Preview;
 using DalmeTia.Core.Enums;
 
 namespace DalmeTia.App.Services.Preview.Handlers;

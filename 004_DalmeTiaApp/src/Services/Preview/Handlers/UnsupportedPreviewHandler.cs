@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Wpf.Ui.Controls;
-using DalmeTia.Core.Abstractions.Preview;
 using DalmeTia.Core.Enums;
 using TextBlock = System.Windows.Controls.TextBlock;
 
