@@ -39,6 +39,7 @@ public partial class SearchViewModel : ObservableObject, IDisposable
     /// search clears it only if it is still the current one.
     /// </summary>
     private CancellationTokenSource? _searchCts;
+    private bool _disposed;
     /// <summary>
     /// Incremented once per search. A search whose number no longer matches has been superseded,
     /// and it must leave Results and StatusText alone.
@@ -424,6 +425,10 @@ public partial class SearchViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
+        // The window disposes this view model when it closes, and the container again at exit,
+        // when asking it for the search service would throw.
+        if (_disposed) return;
+        _disposed = true;
         _storage.CacheChanged -= OnCacheChanged;
         _searchCts?.Cancel();
         _searchCts?.Dispose();
