@@ -23,7 +23,13 @@ public enum SystemTheme
 /// <summary>Stand-in: applies the theme's brushes to the application's resources.</summary>
 public static class ApplicationThemeManager
 {
-    /// <summary>Puts the light or dark brushes into Application.Current.Resources.</summary>
+    /// <summary>
+    /// The theme's own dictionary: the first merged dictionary of the application's resources, so
+    /// dictionaries merged after it (a theme's brand colours) override its brushes.
+    /// </summary>
+    private static readonly ResourceDictionary ThemeDictionary = new();
+
+    /// <summary>Puts the light or dark brushes into the application's resources.</summary>
     public static void Apply(ApplicationTheme theme, WindowBackdropType backdrop = WindowBackdropType.None, bool updateAccent = true)
     {
         var resources = Application.Current?.Resources;
@@ -32,11 +38,16 @@ public static class ApplicationThemeManager
             return;
         }
 
+        if (!resources.MergedDictionaries.Contains(ThemeDictionary))
+        {
+            resources.MergedDictionaries.Insert(0, ThemeDictionary);
+        }
+
         var dark = theme == ApplicationTheme.Dark;
-        resources["ApplicationBackgroundBrush"] = Frozen(dark ? Color.FromRgb(0x20, 0x20, 0x20) : Color.FromRgb(0xFA, 0xFA, 0xFA));
-        resources["TextFillColorPrimaryBrush"] = Frozen(dark ? Colors.White : Color.FromArgb(0xE4, 0, 0, 0));
-        resources["TextFillColorSecondaryBrush"] = Frozen(dark ? Color.FromArgb(0xC5, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x9E, 0, 0, 0));
-        resources["CardBackgroundFillColorSecondaryBrush"] = Frozen(dark ? Color.FromArgb(0x08, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x80, 0xF6, 0xF6, 0xF6));
+        ThemeDictionary["ApplicationBackgroundBrush"] = Frozen(dark ? Color.FromRgb(0x20, 0x20, 0x20) : Color.FromRgb(0xFA, 0xFA, 0xFA));
+        ThemeDictionary["TextFillColorPrimaryBrush"] = Frozen(dark ? Colors.White : Color.FromArgb(0xE4, 0, 0, 0));
+        ThemeDictionary["TextFillColorSecondaryBrush"] = Frozen(dark ? Color.FromArgb(0xC5, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x9E, 0, 0, 0));
+        ThemeDictionary["CardBackgroundFillColorSecondaryBrush"] = Frozen(dark ? Color.FromArgb(0x08, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x80, 0xF6, 0xF6, 0xF6));
     }
 
     /// <summary>Reads the "apps use light theme" setting of the current user; light when it can't be read.</summary>

@@ -127,7 +127,7 @@ public static class DeleteUndoService
             .Select(info => (Info: info, Entry: ReadInfo(info)))
             .Where(x => x.Entry is { } e
                 && string.Equals(e.OriginalPath, original, StringComparison.OrdinalIgnoreCase)
-                && e.DeletedUtc >= deletedUtc.AddMinutes(-1))
+                && e.DeletedUtc >= deletedUtc.AddHours(-1))
             .OrderByDescending(x => x.Entry!.Value.DeletedUtc)
             .FirstOrDefault();
         if (match.Info is null)
