@@ -19,11 +19,7 @@ public sealed class ClipboardService
 
     /// <summary>文件列表与"首选放置效果"（剪切为 true）。</summary>
     public Task<(IReadOnlyList<string> Paths, bool IsMove)> GetFileDropListSnapshotAsync() =>
-        RunSta<(IReadOnlyList<string>, bool)>(() =>
-        {
-            var (paths, isMove) = SafeClipboard.GetFileDropListSnapshot();
-            return (paths, isMove);
-        });
+        RunSta<(IReadOnlyList<string>, bool)>(() => SafeClipboard.GetFileDropListSnapshot());
 
     public Task<bool> SetFileDropListAsync(StringCollection files, bool isMove) =>
         RunSta(() => SafeClipboard.TrySetFileDropList(files, isMove));

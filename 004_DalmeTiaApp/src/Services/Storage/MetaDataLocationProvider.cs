@@ -1,5 +1,6 @@
 using System.IO;
 using DalmeTia.Core.Abstractions;
+using DalmeTia.Core.Storage;
 
 namespace DalmeTia.App.Services.Storage;
 
@@ -11,7 +12,7 @@ namespace DalmeTia.App.Services.Storage;
 /// </summary>
 public sealed class MetaDataLocationProvider : IMetaDataLocationProvider
 {
-    private const string FolderSizeCacheFolderName = "folder-size";
+    private const string FolderSizeCacheFolderName = CacheLayout.FolderSizeFolder;
     private readonly IStorageManager _storage;
     private string _folderSizeCacheDirectory;
 
