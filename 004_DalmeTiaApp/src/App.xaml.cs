@@ -84,6 +84,7 @@ public partial class App : Application
         Services.GetRequiredService<IParticleBackgroundService>().SetAnimationEnabled(storage.EnableAnimations);
         CopyEngineService.Preference = storage.PreferredCopyEngine;
         CopyEngineService.ConfigureCacheDirectory(storage.CacheDirectory);
+        storage.CacheChanged += () => CopyEngineService.ConfigureCacheDirectory(storage.CacheDirectory);
         CopyEngineService.CleanupLegacyTempLists();
 
         var window = Services.GetRequiredService<MainWindow>();

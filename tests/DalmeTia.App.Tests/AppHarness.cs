@@ -34,7 +34,7 @@ internal sealed class AppHarness : IDisposable
             .AddSingleton<BandizipService>()
             .AddSingleton<ShortcutService>()
             .AddTransient<BrowserViewModel>()
-            .AddTransient<Func<BrowserViewModel>>(sp => () => sp.GetRequiredService<BrowserViewModel>())
+            .AddTransient<Func<BrowserViewModel>>(sp => () => ActivatorUtilities.CreateInstance<BrowserViewModel>(sp))
             .AddTransient<PaneViewModel>()
             .AddSingleton<WorkspaceViewModel>()
             .AddSingleton<SidebarViewModel>()

@@ -92,4 +92,34 @@ public sealed class BatchRenameTests
         Assert.False(File.Exists(dir["new-two.txt"]));
         Assert.False(batch.CanUndo);
     }
+
+    [Theory]
+    [InlineData("1.txt", "2.txt", "2.txt", "3.txt")]
+    [InlineData("a.txt", "b.txt", "b.txt", "a.txt")]
+    public async Task Undo_restores_a_batch_whose_new_names_overlap_its_old_ones(string first, string firstNew, string second, string secondNew)
+    {
+        using var dir = new TempDir();
+        dir.File(first, "first");
+        dir.File(second, "second");
+        var batch = new BatchFileService(new FileSystemService(NullLogger<FileSystemService>.Instance));
+        RenamePlanItem Rename(string name, string newName) => new()
+        {
+            Item = Item(name, dir.Path),
+            OriginalName = name,
+            OriginalFullPath = dir[name],
+            NewName = newName,
+            NewFullPath = dir[newName],
+        };
+
+        var applied = await batch.ApplyRenameAsync(new RenamePlan { Items = [Rename(first, firstNew), Rename(second, secondNew)] });
+        Assert.Equal(2, applied.SuccessCount);
+        Assert.Equal("second", File.ReadAllText(dir[secondNew]));
+
+        var undone = await batch.UndoAsync();
+        Assert.True(undone.Success);
+        Assert.Equal("first", File.ReadAllText(dir[first]));
+        Assert.Equal("second", File.ReadAllText(dir[second]));
+        Assert.Equal(2, Directory.GetFiles(dir.Path).Length);
+        Assert.False(batch.CanUndo);
+    }
 }

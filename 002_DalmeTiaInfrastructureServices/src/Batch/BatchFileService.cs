@@ -161,7 +161,7 @@ public sealed class BatchFileService : IBatchFileService
         foreach (var item in changed)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var tempName = BuildTempName(item);
+            var tempName = BuildTempName(item.OriginalName);
             try
             {
                 var operation = await _fileSystem.RenameAsync(item.OriginalFullPath, tempName, cancellationToken);
@@ -207,9 +207,9 @@ public sealed class BatchFileService : IBatchFileService
         }
     }
 
-    private static string BuildTempName(RenamePlanItem item)
+    private static string BuildTempName(string originalName)
     {
-        var extension = Path.GetExtension(item.OriginalName);
+        var extension = Path.GetExtension(originalName);
         // The temporary name keeps the original extension, and the 32-hex-digit GUID makes a clash
         // with existing names practically impossible.
         return $"~zjtmp_{Guid.NewGuid():N}{extension}";
@@ -267,6 +267,15 @@ public sealed class BatchFileService : IBatchFileService
         // the batch's original order.
         var failed = new List<KeyValuePair<string, string>>();
 
+        // When the batch's new names overlap its old ones (a chain such as 1.txt→2.txt,
+        // 2.txt→3.txt, or a swap), each item first moves to a temporary name, as
+        // ApplyTwoPhaseAsync does, so that no original name is still held by the batch.
+        var newPaths = new HashSet<string>(batch.Select(mapping => mapping.Key), StringComparer.OrdinalIgnoreCase);
+        if (batch.Any(mapping => !string.Equals(mapping.Key, mapping.Value, StringComparison.OrdinalIgnoreCase) && newPaths.Contains(mapping.Value)))
+        {
+            batch = await StageUndoAsync(batch, results, failed, cancellationToken);
+        }
+
         // 按执行的反序物理还原：新名 → 原始名
         for (var index = batch.Count - 1; index >= 0; index--)
         {
@@ -322,6 +331,53 @@ public sealed class BatchFileService : IBatchFileService
         }
 
         return BuildResult(results);
+    }
+
+    /// <summary>
+    /// 撤销的第一阶段：把批次里仍在的项目移到临时名，返回"临时路径 → 原始路径"；
+    /// 已不存在的项目原样保留，交给第二阶段报告为跳过。
+    /// </summary>
+    private async Task<List<KeyValuePair<string, string>>> StageUndoAsync(
+        List<KeyValuePair<string, string>> batch,
+        List<BatchItemResult> results,
+        List<KeyValuePair<string, string>> failed,
+        CancellationToken cancellationToken)
+    {
+        var staged = new List<KeyValuePair<string, string>>(batch.Count);
+        foreach (var mapping in batch)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (!_fileSystem.Exists(mapping.Key))
+            {
+                staged.Add(mapping);
+                continue;
+            }
+
+            var tempName = BuildTempName(Path.GetFileName(mapping.Value));
+            try
+            {
+                var operation = await _fileSystem.RenameAsync(mapping.Key, tempName, cancellationToken);
+                if (operation.Success)
+                {
+                    staged.Add(new KeyValuePair<string, string>(Path.Combine(Path.GetDirectoryName(mapping.Key) ?? string.Empty, tempName), mapping.Value));
+                    continue;
+                }
+
+                results.Add(new BatchItemResult { Path = mapping.Key, State = BatchItemState.Failed, Message = operation.Message ?? "还原失败" });
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                results.Add(new BatchItemResult { Path = mapping.Key, State = BatchItemState.Failed, Message = ex.Message });
+            }
+
+            failed.Add(mapping);
+        }
+
+        return staged;
     }
 
     private static BatchOperationResult BuildResult(List<BatchItemResult> results)

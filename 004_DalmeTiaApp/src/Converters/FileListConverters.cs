@@ -96,6 +96,25 @@ public sealed class FileTimeConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
 }
 
+/// <summary>名称：设置里关闭"显示文件扩展名"时，文件不带扩展名显示；文件夹显示全名。</summary>
+public sealed class FileNameTextConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        if (value is not FileSystemItem item)
+        {
+            return string.Empty;
+        }
+
+        var showExtension = App.Services?.GetService<IStorageManager>()?.ShowFileExtensions ?? true;
+        return showExtension || item.IsFolder || item.Extension is not { Length: > 0 } extension || item.Name.Length <= extension.Length
+            ? item.Name
+            : item.Name[..^extension.Length];
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
+}
+
 /// <summary>"类型"列：文件夹，或大写扩展名加"文件"。</summary>
 public sealed class FileTypeTextConverter : IValueConverter
 {

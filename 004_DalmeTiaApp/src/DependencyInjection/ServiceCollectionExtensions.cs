@@ -43,9 +43,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ISessionService>(_ => new SessionService(AppPaths.SessionFilePath));
 
         services.AddTransient<BrowserViewModel>();
-        // A singleton that holds this factory still gets a new BrowserViewModel on each call,
-        // because the view model is transient.
-        services.AddTransient<Func<BrowserViewModel>>(sp => () => sp.GetRequiredService<BrowserViewModel>());
+        // A singleton that holds this factory still gets a new BrowserViewModel on each call. The
+        // container does not keep these, so each tab is disposed once, by the pane that closes it.
+        services.AddTransient<Func<BrowserViewModel>>(sp => () => ActivatorUtilities.CreateInstance<BrowserViewModel>(sp));
         services.AddTransient<PaneViewModel>();
         // These are shared app-wide, so their state lives as long as the container.
         services.AddSingleton<SidebarViewModel>();

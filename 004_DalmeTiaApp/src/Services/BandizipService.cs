@@ -113,7 +113,8 @@ public sealed class BandizipService
             WorkingDirectory = workingDirectory ?? string.Empty,
         };
 
-    private static string Quote(string value) => "\"" + value + "\"";
+    /// <summary>给路径加引号；以反斜杠结尾（如 "D:\"）时多补一个，免得结尾的 " 被当成转义。</summary>
+    private static string Quote(string value) => "\"" + (value.EndsWith('\\') ? value + "\\" : value) + "\"";
 
     private static bool IsUsable(string? folder) =>
         folder is not null && File.Exists(Path.Combine(folder, "Bandizip.exe")) && File.Exists(Path.Combine(folder, "bz.exe"));

@@ -525,7 +525,7 @@ public partial class MainWindow : FluentWindow
         }
         if (ctrl && key == Key.W)
         {
-            activePane.CloseTabCommand.Execute(browser);
+            activePane.CloseTabCommand.Execute(activePane.ActiveTabItem);
             e.Handled = true;
             return;
         }
