@@ -2404,6 +2404,9 @@ namespace DalmeTia.App.Views
             if (node.IsNativeLazySubMenu)
             {
                 var capturedNode = node;
+                // As below, the collapsed placeholder makes WPF draw the item as a submenu.
+                var placeholder = new Separator { Visibility = Visibility.Collapsed };
+                item.Items.Add(placeholder);
                 item.SubmenuOpened += (_, _) =>
                 {
                     // Native children are appended only when the builder reports that it expanded
@@ -2414,6 +2417,7 @@ namespace DalmeTia.App.Views
                         {
                             item.Items.Add(BuildMenuItem(child, builder));
                         }
+                        item.Items.Remove(placeholder);
                     }
                 };
             }

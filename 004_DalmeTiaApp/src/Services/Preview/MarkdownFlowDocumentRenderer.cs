@@ -11,11 +11,11 @@ namespace DalmeTia.App.Services.Preview;
 
 /// <summary>
 /// 把 Markdown（由 Markdig 解析）排成 FlowDocument：标题、段落、有序与无序列表、引用、代码块、
-/// 分隔线，以及强调、行内代码、链接与换行。颜色引用主题画刷，随主题切换。
+/// 分隔线，以及强调、行内代码、链接、自动链接、HTML 实体与换行（只用 Markdig 的基本语法）。颜色引用主题画刷，随主题切换。
 /// </summary>
 public static class MarkdownFlowDocumentRenderer
 {
-    private static readonly MarkdownPipeline Pipeline = new MarkdownPipelineBuilder().UseAdvancedExtensions().Build();
+    private static readonly MarkdownPipeline Pipeline = new MarkdownPipelineBuilder().Build();
     private static readonly FontFamily CodeFont = new("Consolas, Microsoft YaHei UI");
 
     public static FlowDocument Render(string markdown)
@@ -121,6 +121,12 @@ public static class MarkdownFlowDocumentRenderer
                 hyperlink.SetResourceReference(Span.ForegroundProperty, "AccentTextFillColorPrimaryBrush");
                 hyperlink.Inlines.AddRange(link.Any() ? link.Select(ToInline) : [new Run(link.Url)]);
                 return hyperlink;
+            case AutolinkInline autolink:
+                var address = new Run(autolink.Url);
+                address.SetResourceReference(Run.ForegroundProperty, "AccentTextFillColorPrimaryBrush");
+                return address;
+            case HtmlEntityInline entity:
+                return new Run(entity.Transcoded.ToString());
             case ContainerInline container:
                 var group = new Span();
                 group.Inlines.AddRange(container.Select(ToInline));

@@ -3,7 +3,7 @@ namespace DalmeTia.App.Services.Shell;
 /// <summary>
 /// 把原生菜单项对应到登记清单里的扩展：有 CLSID 的按 CLSID，否则按规范动词或文本中出现的扩展
 /// 名称 / 厂商名。对上的项带上扩展身份与状态，供健康记录与"扩展发现清单"使用；不可运行的扩展
-/// 所提供的项被禁用并注明原因。
+/// （服务器缺失、位数不符或被阻止；状态未知的不算）所提供的项被禁用并注明原因。
 /// </summary>
 public static class ShellExtensionMenuMapper
 {
@@ -36,7 +36,7 @@ public static class ShellExtensionMenuMapper
             node.ExtensionScope = match.Scope;
             node.ExtensionStatus = match.Status;
             node.ExtensionDetail = match.StatusDetail;
-            if (!match.IsRunnableCandidate)
+            if (match.Status is ShellExtensionStatus.ServerMissing or ShellExtensionStatus.BitnessMismatch or ShellExtensionStatus.Blocked)
             {
                 node.IsEnabled = false;
                 node.StatusNote = "（" + match.StatusText + "）";
