@@ -1,3 +1,4 @@
+using DalmeTia.Core.Enums;
 using DalmeTia.Core.Models.Search;
 using DalmeTia.Infrastructure.Services.Search;
 using DalmeTia.Infrastructure.Services.Search.Filename;
@@ -68,5 +69,30 @@ public sealed class SearchServiceTests : IDisposable
         cts.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _search.SearchAsync(
             new SearchQuery { Text = "report", Scope = SearchScope.Folder(_dir.Path) }, cts.Token));
+    }
+
+    [Fact]
+    public void An_Everything_reply_gives_each_row_full_path_and_kind()
+    {
+        // EVERYTHING_IPC_LIST2: totitems, numitems, offset, request_flags, sort_type; then the
+        // rows (flags, data_offset); then each row's full path as a character count, text and NUL.
+        string[] paths = [@"C:\Data\report.txt", @"C:\Data\reports"];
+        var second = 36 + 4 + (paths[0].Length + 1) * 2;
+        var data = new List<byte>();
+        foreach (var value in new[] { 10, 2, 0, 4, 0, 0, 36, 1, second })
+        {
+            data.AddRange(BitConverter.GetBytes(value));
+        }
+
+        foreach (var path in paths)
+        {
+            data.AddRange(BitConverter.GetBytes(path.Length));
+            data.AddRange(System.Text.Encoding.Unicode.GetBytes(path + "\0"));
+        }
+
+        var items = EverythingIpcClient.ParseReply(data.ToArray());
+
+        Assert.Equal(paths, items.Select(i => i.FullPath));
+        Assert.Equal([FileSystemItemKind.File, FileSystemItemKind.Folder], items.Select(i => i.Kind));
     }
 }

@@ -26,8 +26,10 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
     private const string ReplyWindowClassName = "DalmeTiaEverythingIpcReplyWindow";
     private const int ReplyTimeoutMilliseconds = 5_000;
     private const int EverythingReplyCopyDataId = 1025;
-    private const int EverythingQueryCopyDataId = 1;
-    private const uint EverythingRequestFlags = 7;
+    // EVERYTHING_IPC_COPYDATA_QUERY2W: the packet is an EVERYTHING_IPC_QUERY2 with UTF-16 text.
+    private const int EverythingQueryCopyDataId = 18;
+    // EVERYTHING_IPC_QUERY2_REQUEST_FULL_PATH_AND_NAME alone, so each row holds one field.
+    private const uint EverythingRequestFlags = 4;
     private const uint EverythingFolderFlag = 1;
 
     /// <summary>
@@ -501,10 +503,10 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
 
         try
         {
-            // The first uint32 of the list header is the row count. It is rejected when more rows
-            // are claimed than fit. Example: with cbData = listSize + 3*itemSize + 10, at most 3
-            // rows are allowed.
-            var count = unchecked((uint)Marshal.ReadInt32(replyPointer, 0));
+            // The second uint32 of the list header (numitems, after totitems) is the row count of
+            // this reply. It is rejected when more rows are claimed than fit. Example: with
+            // cbData = listSize + 3*itemSize + 10, at most 3 rows are allowed.
+            var count = unchecked((uint)Marshal.ReadInt32(replyPointer, 4));
             if (count > (uint)((cbData - listSize) / itemSize)) return false;
             var offset = listSize;
 
@@ -516,8 +518,8 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
                 var flags = unchecked((uint)Marshal.ReadInt32(itemPtr, 0));
                 // The string offset is measured from the start of the reply, not from the row.
                 var stringOffset = unchecked((uint)Marshal.ReadInt32(itemPtr, 4));
-                // The offset must leave room for at least one UTF-16 character.
-                if (stringOffset >= (uint)cbData || cbData - (int)stringOffset < sizeof(char)) return false;
+                // The offset must leave room for the character count and one UTF-16 character.
+                if (stringOffset >= (uint)cbData || cbData - (int)stringOffset < sizeof(uint) + sizeof(char)) return false;
                 var fullPath = ReadUnicodeString(replyPointer, stringOffset, cbData);
 
                 // A blank path fails the whole reply. The out list then keeps the rows parsed
@@ -536,17 +538,15 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
 
     private static string ReadUnicodeString(nint basePointer, uint offset, int cbData)
     {
+        // The field is a DWORD character count followed by that many UTF-16 characters and a NUL.
+        // A count that runs past the end of the buffer gives an empty string.
         var byteOffset = checked((int)offset);
-        var remainingBytes = cbData - byteOffset;
-        if (remainingBytes < sizeof(char)) return string.Empty;
+        var remainingBytes = cbData - byteOffset - sizeof(uint);
+        if (remainingBytes < 0) return string.Empty;
 
-        // The string is read to the end of the buffer and cut at the first NUL. Example: offset
-        // 100 with cbData 121 leaves 21 bytes, so 10 characters are read.
-        var characterCount = remainingBytes / sizeof(char);
-        var raw = Marshal.PtrToStringUni(IntPtr.Add(basePointer, byteOffset), characterCount) ?? string.Empty;
-        // For valid Everything rows the packet bounds already terminate the string.
-        var terminator = raw.IndexOf('\0');
-        return terminator < 0 ? raw : raw.Substring(0, terminator);
+        var characterCount = unchecked((uint)Marshal.ReadInt32(basePointer, byteOffset));
+        if (characterCount > (uint)(remainingBytes / sizeof(char))) return string.Empty;
+        return Marshal.PtrToStringUni(IntPtr.Add(basePointer, byteOffset + sizeof(uint)), (int)characterCount) ?? string.Empty;
     }
 
     private static FileSystemItem ToItem(string fullPath, uint flags)
