@@ -1,5 +1,6 @@
 // Stand-in for WPF-UI's theme manager: light and dark brushes under the keys this program looks up.
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using Wpf.Ui.Controls;
@@ -41,6 +42,13 @@ public static class ApplicationThemeManager
         if (!resources.MergedDictionaries.Contains(ThemeDictionary))
         {
             resources.MergedDictionaries.Insert(0, ThemeDictionary);
+            // Check boxes and radio buttons draw their labels in the theme's text colour too.
+            foreach (var type in new[] { typeof(CheckBox), typeof(RadioButton) })
+            {
+                var style = new Style(type);
+                style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("TextFillColorPrimaryBrush")));
+                ThemeDictionary[type] = style;
+            }
         }
 
         var dark = theme == ApplicationTheme.Dark;

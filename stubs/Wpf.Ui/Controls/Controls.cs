@@ -8,6 +8,11 @@ namespace Wpf.Ui.Controls;
 /// <summary>Stand-in: a plain window; the backdrop is applied by the program itself.</summary>
 public class FluentWindow : Window
 {
+    /// <summary>Text that sets no foreground takes the theme's primary text colour.</summary>
+    public FluentWindow()
+    {
+        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
+    }
 }
 
 /// <summary>Stand-in: a title strip that shows its Header and its Content one after another.</summary>

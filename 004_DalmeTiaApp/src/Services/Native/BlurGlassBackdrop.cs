@@ -25,11 +25,29 @@ public static class BlurGlassBackdrop
         SetAttribute(hwnd, DwmwaSystemBackdropType, backdrop == WindowBackdropType.Mica ? DwmsbtMainWindow : DwmsbtNone);
     }
 
-    /// <summary>外置磨砂时开启亚克力背景材质，让标题栏也透出外部玻璃；否则关闭。</summary>
+    /// <summary>
+    /// 外置磨砂时开启亚克力背景材质，并把窗框延伸到整个客户区（透明的 WPF 客户区只在延伸处
+    /// 透出 DWM 画的材质，否则是黑色）；关闭时把边距还原为 0。
+    /// </summary>
     public static void SetBackdrop(FluentWindow window, bool enabled)
     {
         var hwnd = new WindowInteropHelper(window).Handle;
         SetAttribute(hwnd, DwmwaSystemBackdropType, enabled ? DwmsbtTransientWindow : DwmsbtNone);
+        if (hwnd == nint.Zero)
+        {
+            return;
+        }
+
+        var inset = enabled ? -1 : 0;
+        var margins = new Margins { Left = inset, Right = inset, Top = inset, Bottom = inset };
+        try
+        {
+            DwmExtendFrameIntoClientArea(hwnd, ref margins);
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            Serilog.Log.Debug(ex, "[背景] DWM 不可用");
+        }
     }
 
     /// <summary>没有窗口句柄（尚未显示）时什么也不做；DWM 不支持的属性返回错误码，忽略即可。</summary>
@@ -52,4 +70,16 @@ public static class BlurGlassBackdrop
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmExtendFrameIntoClientArea(nint hwnd, ref Margins margins);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct Margins
+    {
+        public int Left;
+        public int Right;
+        public int Top;
+        public int Bottom;
+    }
 }
