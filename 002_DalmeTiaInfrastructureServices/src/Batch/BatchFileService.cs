@@ -81,7 +81,7 @@ public sealed class BatchFileService : IBatchFileService
             });
         }
 
-        if (NeedsTwoPhase(changed))
+        if (NeedsTwoPhase(changed.Select(item => (item.OriginalFullPath, item.NewFullPath))))
         {
             await ApplyTwoPhaseAsync(changed, results, mappings, cancellationToken);
         }
@@ -106,22 +106,24 @@ public sealed class BatchFileService : IBatchFileService
 
     /// <summary>
     /// 判断是否存在"重命名后的目标路径已被某个待改项占用"的情况，需要临时名两阶段以防碰撞。
+    /// 应用与撤销共用：撤销时源是新路径，目标是原始路径。
     /// </summary>
-    private static bool NeedsTwoPhase(List<RenamePlanItem> changed)
+    private static bool NeedsTwoPhase(IEnumerable<(string From, string To)> renames)
     {
+        var changed = renames.ToList();
         // Paths are compared case-insensitively. An item whose new path differs from its own only
         // by case is skipped here, so a case-only rename does not by itself force the two-phase
         // path. For example, a.txt→b.txt plus b.txt→c.txt does force it, because b.txt is still an
         // original.
-        var originals = new HashSet<string>(changed.Select(item => item.OriginalFullPath), StringComparer.OrdinalIgnoreCase);
+        var originals = new HashSet<string>(changed.Select(item => item.From), StringComparer.OrdinalIgnoreCase);
         foreach (var item in changed)
         {
-            if (string.Equals(item.NewFullPath, item.OriginalFullPath, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(item.To, item.From, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
 
-            if (originals.Contains(item.NewFullPath))
+            if (originals.Contains(item.To))
             {
                 return true;
             }
@@ -270,8 +272,7 @@ public sealed class BatchFileService : IBatchFileService
         // When the batch's new names overlap its old ones (a chain such as 1.txt→2.txt,
         // 2.txt→3.txt, or a swap), each item first moves to a temporary name, as
         // ApplyTwoPhaseAsync does, so that no original name is still held by the batch.
-        var newPaths = new HashSet<string>(batch.Select(mapping => mapping.Key), StringComparer.OrdinalIgnoreCase);
-        if (batch.Any(mapping => !string.Equals(mapping.Key, mapping.Value, StringComparison.OrdinalIgnoreCase) && newPaths.Contains(mapping.Value)))
+        if (NeedsTwoPhase(batch.Select(mapping => (mapping.Key, mapping.Value))))
         {
             batch = await StageUndoAsync(batch, results, failed, cancellationToken);
         }
