@@ -33,25 +33,16 @@ public static class BlurGlassBackdrop
     {
         var hwnd = new WindowInteropHelper(window).Handle;
         SetAttribute(hwnd, DwmwaSystemBackdropType, enabled ? DwmsbtTransientWindow : DwmsbtNone);
-        if (hwnd == nint.Zero)
-        {
-            return;
-        }
-
         var inset = enabled ? -1 : 0;
         var margins = new Margins { Left = inset, Right = inset, Top = inset, Bottom = inset };
-        try
-        {
-            DwmExtendFrameIntoClientArea(hwnd, ref margins);
-        }
-        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
-        {
-            Serilog.Log.Debug(ex, "[背景] DWM 不可用");
-        }
+        CallDwm(hwnd, handle => DwmExtendFrameIntoClientArea(handle, ref margins));
     }
 
+    private static void SetAttribute(nint hwnd, int attribute, int value) =>
+        CallDwm(hwnd, handle => DwmSetWindowAttribute(handle, attribute, ref value, sizeof(int)));
+
     /// <summary>没有窗口句柄（尚未显示）时什么也不做；DWM 不支持的属性返回错误码，忽略即可。</summary>
-    private static void SetAttribute(nint hwnd, int attribute, int value)
+    private static void CallDwm(nint hwnd, Action<nint> call)
     {
         if (hwnd == nint.Zero)
         {
@@ -60,7 +51,7 @@ public static class BlurGlassBackdrop
 
         try
         {
-            DwmSetWindowAttribute(hwnd, attribute, ref value, sizeof(int));
+            call(hwnd);
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {
