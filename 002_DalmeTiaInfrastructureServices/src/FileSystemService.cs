@@ -390,15 +390,19 @@ public sealed class FileSystemService : IFileSystemService
     {
         var targetDir = ResolveDirectoryTarget(source, destinationFolder, conflictAction);
         // An existing target is only returned for Overwrite or Skip, and Directory.Move can't
-        // merge into it, so the contents are copied in and the source removed. Rename always
+        // merge into it, so the contents are copied in and the source removed (kept with Skip). Rename always
         // yields a free path and takes the plain move below.
         if (Directory.Exists(targetDir))
         {
             // 目标已存在 — 回退到复制+删除流程
             CopyItem(source, destinationFolder, conflictAction, cancellationToken);
             // The source is removed only after the whole copy returns, so a copy that throws or is
-            // cancelled leaves the source in place.
-            Directory.Delete(source, recursive: true);
+            // cancelled leaves the source in place. With Skip the source is kept, since the files
+            // skipped in the merge are still only there.
+            if (conflictAction != ConflictAction.Skip)
+            {
+                Directory.Delete(source, recursive: true);
+            }
             return;
         }
 
@@ -451,6 +455,12 @@ public sealed class FileSystemService : IFileSystemService
         else
         {
             var targetFile = ResolveFileTarget(source, destinationFolder, conflictAction);
+            // The resolver returns the source itself for Skip on a conflict, so nothing is copied.
+            if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(targetFile), StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
             // Overwrite is true because the resolver has already decided what to do on a conflict.
             File.Copy(source, targetFile, overwrite: true);
         }

@@ -1,3 +1,5 @@
+using System.Reflection;
+using DalmeTia.Core.Abstractions;
 using DalmeTia.Core.Enums;
 using DalmeTia.Core.Models;
 using DalmeTia.Core.Models.Batch;
@@ -121,5 +123,86 @@ public sealed class BatchRenameTests
         Assert.Equal("second", File.ReadAllText(dir[second]));
         Assert.Equal(2, Directory.GetFiles(dir.Path).Length);
         Assert.False(batch.CanUndo);
+    }
+
+    private static RenamePlanItem Rename(TempDir dir, string name, string newName) => new()
+    {
+        Item = Item(name, dir.Path),
+        OriginalName = name,
+        OriginalFullPath = dir[name],
+        NewName = newName,
+        NewFullPath = dir[newName],
+    };
+
+    [Fact]
+    public async Task A_name_that_cannot_be_taken_in_phase_two_goes_back_to_its_original_name()
+    {
+        using var dir = new TempDir();
+        dir.File("x.txt", "x");
+        dir.File("y.txt", "y");
+        dir.File("z.txt", "z");
+        var batch = new BatchFileService(new FileSystemService(NullLogger<FileSystemService>.Instance));
+
+        var applied = await batch.ApplyRenameAsync(new RenamePlan { Items = [Rename(dir, "y.txt", "z.txt"), Rename(dir, "x.txt", "y.txt")] });
+
+        Assert.Equal(2, applied.FailedCount);
+        Assert.Equal(["x", "y", "z"], new[] { "x.txt", "y.txt", "z.txt" }.Select(name => File.ReadAllText(dir[name])));
+        Assert.Equal(3, Directory.GetFiles(dir.Path).Length);
+    }
+
+    [Theory]
+    [InlineData(false, 1)]
+    [InlineData(true, 2)]
+    [InlineData(true, 3)]
+    public async Task A_cancelled_batch_keeps_its_done_renames_undoable_and_no_temporary_names(bool swap, int renamesBeforeCancel)
+    {
+        using var dir = new TempDir();
+        dir.File("a.txt", "a");
+        dir.File("b.txt", "b");
+        using var cts = new CancellationTokenSource();
+        var fs = DispatchProxy.Create<IFileSystemService, CancelAfterRenames>();
+        ((CancelAfterRenames)fs).Start(new FileSystemService(NullLogger<FileSystemService>.Instance), renamesBeforeCancel, cts);
+        var batch = new BatchFileService(fs);
+
+        // A swap goes through temporary names: a cancel after its phase one puts both names back,
+        // and one during its phase two lets the batch finish.
+        var plan = new RenamePlan { Items = swap ? [Rename(dir, "a.txt", "b.txt"), Rename(dir, "b.txt", "a.txt")] : [Rename(dir, "a.txt", "c.txt"), Rename(dir, "b.txt", "d.txt")] };
+        if (renamesBeforeCancel == 3)
+        {
+            Assert.True((await batch.ApplyRenameAsync(plan, cts.Token)).Success);
+            Assert.Equal("a", File.ReadAllText(dir["b.txt"]));
+        }
+        else
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => batch.ApplyRenameAsync(plan, cts.Token));
+        }
+
+        Assert.Equal(2, Directory.GetFiles(dir.Path).Length);
+        Assert.Equal(renamesBeforeCancel != 2, batch.CanUndo);
+        await batch.UndoAsync();
+        Assert.Equal("a", File.ReadAllText(dir["a.txt"]));
+        Assert.Equal("b", File.ReadAllText(dir["b.txt"]));
+    }
+
+    /// <summary>Hands calls on to a file system and cancels once the given number of renames is done.</summary>
+    public class CancelAfterRenames : DispatchProxy
+    {
+        private IFileSystemService _inner = null!;
+        private int _renamesLeft;
+        private CancellationTokenSource _cts = null!;
+
+        public void Start(IFileSystemService inner, int renames, CancellationTokenSource cts) => (_inner, _renamesLeft, _cts) = (inner, renames, cts);
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            var result = method!.Invoke(_inner, args);
+            if (method.Name == nameof(IFileSystemService.RenameAsync) && --_renamesLeft == 0)
+            {
+                ((Task)result!).Wait();
+                _cts.Cancel();
+            }
+
+            return result;
+        }
     }
 }

@@ -64,6 +64,9 @@ public sealed class FileSystemServiceTests : IDisposable
         Assert.Equal("new", File.ReadAllText(_dir["dst/note (1).txt"]));
         Assert.True(File.Exists(src));
 
+        Assert.True((await _fs.CopyAsync([file], _dir["dst"], ConflictAction.Skip)).Success);
+        Assert.Equal("old", File.ReadAllText(_dir["dst/note.txt"]));
+
         await _fs.CopyAsync([file], _dir["dst"], ConflictAction.Overwrite);
         Assert.Equal("new", File.ReadAllText(_dir["dst/note.txt"]));
     }
@@ -75,10 +78,13 @@ public sealed class FileSystemServiceTests : IDisposable
         var folder = _dir.File("a/sub/x.txt");
         var clash = _dir.File("a/two.txt", "mine");
         _dir.File("b/two.txt", "theirs");
+        _dir.File("a/merge/kept.txt", "mine");
+        _dir.File("b/merge/kept.txt", "theirs");
 
-        var result = await _fs.MoveAsync([file, Path.GetDirectoryName(folder)!, clash], _dir["b"], ConflictAction.Skip);
+        var result = await _fs.MoveAsync([file, Path.GetDirectoryName(folder)!, clash, _dir["a/merge"]], _dir["b"], ConflictAction.Skip);
 
-        Assert.Equal(2, result.ItemsAffected);
+        Assert.Equal(3, result.ItemsAffected);
+        Assert.Equal("mine", File.ReadAllText(_dir["a/merge/kept.txt"]));
         Assert.True(File.Exists(_dir["b/one.txt"]));
         Assert.True(File.Exists(_dir["b/sub/x.txt"]));
         Assert.False(Directory.Exists(_dir["a/sub"]));

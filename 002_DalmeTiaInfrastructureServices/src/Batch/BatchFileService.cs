@@ -81,23 +81,29 @@ public sealed class BatchFileService : IBatchFileService
             });
         }
 
-        if (NeedsTwoPhase(changed.Select(item => (item.OriginalFullPath, item.NewFullPath))))
+        try
         {
-            await ApplyTwoPhaseAsync(changed, results, mappings, cancellationToken);
-        }
-        else
-        {
-            await ApplyDirectAsync(changed, results, mappings, cancellationToken);
-        }
-
-        // Results list unchanged items first, then changed items in the order they completed.
-        lock (_sync)
-        {
-            // A batch in which nothing succeeded adds no undo entry, so undo never pops an empty
-            // batch.
-            if (mappings.Count > 0)
+            if (NeedsTwoPhase(changed.Select(item => (item.OriginalFullPath, item.NewFullPath))))
             {
-                PushUndoBatch(mappings);
+                await ApplyTwoPhaseAsync(changed, results, mappings, cancellationToken);
+            }
+            else
+            {
+                await ApplyDirectAsync(changed, results, mappings, cancellationToken);
+            }
+        }
+        finally
+        {
+            // Results list unchanged items first, then changed items in the order they completed.
+            // The renames done before a cancel are pushed too, so they can still be undone.
+            lock (_sync)
+            {
+                // A batch in which nothing succeeded adds no undo entry, so undo never pops an
+                // empty batch.
+                if (mappings.Count > 0)
+                {
+                    PushUndoBatch(mappings);
+                }
             }
         }
 
@@ -159,13 +165,14 @@ public sealed class BatchFileService : IBatchFileService
 
         // Phase one moves every changed item to a unique temporary name so that no final name is
         // still held by a pending original. An item that fails here is recorded as failed and left
-        // out of phase two, so its file keeps its original name.
+        // out of phase two, so its file keeps its original name. A cancel moves the items staged
+        // so far back to their original names.
         foreach (var item in changed)
         {
-            cancellationToken.ThrowIfCancellationRequested();
             var tempName = BuildTempName(item.OriginalName);
             try
             {
+                cancellationToken.ThrowIfCancellationRequested();
                 var operation = await _fileSystem.RenameAsync(item.OriginalFullPath, tempName, cancellationToken);
                 if (operation.Success)
                 {
@@ -178,6 +185,7 @@ public sealed class BatchFileService : IBatchFileService
             }
             catch (OperationCanceledException)
             {
+                await RestoreStagedAsync(staged);
                 throw;
             }
             catch (Exception ex)
@@ -186,16 +194,26 @@ public sealed class BatchFileService : IBatchFileService
             }
         }
 
+        // A cancel that comes before phase two moves every staged item back to its original name.
+        // Once phase two starts it runs to the end, since an original name may already be taken
+        // by another item's new name. An item that can't take its final name goes back to its
+        // original name, so no file is left under a temporary name.
+        if (cancellationToken.IsCancellationRequested)
+        {
+            await RestoreStagedAsync(staged);
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+
         foreach (var (item, tempName) in staged)
         {
-            cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                // The temporary file sits in the item's directory, falling back to the directory
-                // of the original path, since RenameAsync takes a full source path but only a new
-                // name.
-                var tempPath = Path.Combine(item.Item.DirectoryPath ?? Path.GetDirectoryName(item.OriginalFullPath) ?? string.Empty, tempName);
-                var operation = await _fileSystem.RenameAsync(tempPath, item.NewName, cancellationToken);
+                var operation = await _fileSystem.RenameAsync(StagedPath(item, tempName), item.NewName, CancellationToken.None);
+                if (!operation.Success)
+                {
+                    await RestoreStagedAsync([(item, tempName)]);
+                }
+
                 RecordOutcome(item, operation, results, mappings);
             }
             catch (OperationCanceledException)
@@ -204,7 +222,33 @@ public sealed class BatchFileService : IBatchFileService
             }
             catch (Exception ex)
             {
+                await RestoreStagedAsync([(item, tempName)]);
                 RecordFailure(item, ex.Message, results);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The temporary file sits in the item's directory, falling back to the directory of the
+    /// original path, since RenameAsync takes a full source path but only a new name.
+    /// </summary>
+    private static string StagedPath(RenamePlanItem item, string tempName) =>
+        Path.Combine(item.Item.DirectoryPath ?? Path.GetDirectoryName(item.OriginalFullPath) ?? string.Empty, tempName);
+
+    /// <summary>
+    /// 把仍在临时名下的项目改回原始名；改不回的项目留在临时名下。
+    /// </summary>
+    private async Task RestoreStagedAsync(IEnumerable<(RenamePlanItem Item, string TempName)> staged)
+    {
+        foreach (var (item, tempName) in staged)
+        {
+            try
+            {
+                await _fileSystem.RenameAsync(StagedPath(item, tempName), item.OriginalName, CancellationToken.None);
+            }
+            catch (Exception)
+            {
+                // Its original name is taken, so the item keeps the temporary one.
             }
         }
     }

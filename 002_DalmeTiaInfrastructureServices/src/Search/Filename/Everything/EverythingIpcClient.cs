@@ -52,6 +52,9 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
     private nint _syntheticReplyPointer = nint.Zero;
     private Thread? _replyThread;
     private byte[]? _replyBuffer;
+    // Each query asks for its reply under a new copydata id, so a late reply to an earlier query
+    // is told apart from the reply to the current one.
+    private int _replyId = EverythingReplyCopyDataId;
     private bool _disposed;
 
     /// <summary>Native HWND used by Everything to return replies.</summary>
@@ -124,7 +127,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
             Marshal.Copy(data, 0, pointer, data.Length);
             var packet = new NativeMethods.COPYDATASTRUCT
             {
-                DwData = EverythingReplyCopyDataId,
+                DwData = _replyId,
                 CbData = data.Length,
                 LpData = pointer
             };
@@ -259,6 +262,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
         lock (_replySync)
         {
             _replyBuffer = null;
+            _replyId++;
         }
         // The event is reset after the buffer is cleared and before the send, so a Set left over
         // from an earlier reply cannot satisfy this wait.
@@ -276,8 +280,8 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
             return EverythingQueryStatus.SendFailed;
 
         // The wait does not observe the token, so a cancel requested during it is reported only
-        // when the 5 s timeout expires. A reply arriving later is kept only until the next query
-        // clears the buffer.
+        // when the 5 s timeout expires. A reply arriving later carries the old reply id and is
+        // dropped.
         if (!_replyEvent.WaitOne(ReplyTimeoutMilliseconds))
             return cancellationToken.IsCancellationRequested
                 ? EverythingQueryStatus.Cancelled
@@ -318,7 +322,7 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
         {
             MaxResults = (uint)maxResults,
             Offset = 0,
-            ReplyCopyDataMessage = EverythingReplyCopyDataId,
+            ReplyCopyDataMessage = (uint)_replyId,
             SearchFlags = 0,
             ReplyHwnd = _replyWindow,
             RequestFlags = EverythingRequestFlags,
@@ -433,8 +437,8 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
                 var data = Marshal.PtrToStructure<NativeMethods.COPYDATASTRUCT>(lParam);
                 // The payload pointer is valid only while the sender's SendMessage call is in
                 // progress, so the bytes are copied before returning. An empty or null payload
-                // sets nothing, and the waiting query times out.
-                if (data.CbData > 0 && data.LpData != IntPtr.Zero)
+                // sets nothing, and the waiting query times out, as does a reply to an earlier query.
+                if (data.CbData > 0 && data.LpData != IntPtr.Zero && data.DwData == _replyId)
                 {
                     var bytes = new byte[data.CbData];
                     Marshal.Copy(data.LpData, bytes, 0, bytes.Length);
