@@ -14,7 +14,7 @@ internal static class Program
 {
     private const int S_OK = 0;
     private const uint CMIC_MASK_UNICODE = 0x00004000;
-    private const uint CMIC_MASK_PTINVOKE = 0x00002000;
+    private const uint CMIC_MASK_PTINVOKE = 0x20000000;
     /// <summary>
     /// Command IDs handed to QueryContextMenu start here, and offsets are measured from it: item id
     /// 0x8003 gives offset 3.
@@ -204,6 +204,7 @@ internal static class Program
             if (probeOnly)
             {
                 Console.WriteLine("MATCH clsid=" + clsid);
+                DestroyMenu(found.PopupMenu);
                 return 0;
             }
 
@@ -246,6 +247,8 @@ internal static class Program
                 return 12;
             }
             var desktopObj = (IShellFolderBind)Marshal.GetObjectForIUnknown(desktop);
+            // The runtime object holds its own reference, so the raw one is released here.
+            Marshal.Release(desktop);
             var iidSf = IID_IShellFolder;
             int hrBind = desktopObj.BindToObject(folderPidl, IntPtr.Zero, ref iidSf, out psf);
             Console.Error.WriteLine($"[dump] BindToObject hr=0x{hrBind:X8} psf=0x{psf:X}");
@@ -339,6 +342,7 @@ internal static class Program
             if (dcm != IntPtr.Zero) Marshal.Release(dcm);
             if (assoc != IntPtr.Zero) Marshal.Release(assoc);
             if (psf != IntPtr.Zero) Marshal.Release(psf);
+            if (menu != IntPtr.Zero) DestroyMenu(menu);
             ILFree(folderPidl);
         }
     }
@@ -349,6 +353,7 @@ internal static class Program
     /// </summary>
     private static int RunDumpOne(Guid clsid, IntPtr folderPidl, IntPtr dataObject)
     {
+        IntPtr menu = IntPtr.Zero;
         try
         {
             var type = Type.GetTypeFromCLSID(clsid);
@@ -362,7 +367,7 @@ internal static class Program
             int hrInit = initOne.Initialize(folderPidl, dataObject, IntPtr.Zero);
             Console.Error.WriteLine($"[one] Init hr=0x{hrInit:X8}");
             var cm = (IContextMenu)instance;
-            var menu = CreatePopupMenu();
+            menu = CreatePopupMenu();
             int hr = cm.QueryContextMenu(menu, 0, IdFirst, 0xFFFF, 0);
             Console.Error.WriteLine($"[one] Query hr=0x{hr:X8}");
             if (hr < 0)
@@ -394,6 +399,10 @@ internal static class Program
             Console.Error.WriteLine("[one] 异常: " + ex.Message);
             return 99;
         }
+        finally
+        {
+            if (menu != IntPtr.Zero) DestroyMenu(menu);
+        }
     }
 
     /// <summary>
@@ -418,7 +427,7 @@ internal static class Program
             return null;
         }
 
-        IntPtr menu;
+        IntPtr menu = IntPtr.Zero;
         try
         {
             var init = (IShellExtInit)instance;
@@ -435,6 +444,7 @@ internal static class Program
             if (hrQuery < 0)
             {
                 Console.Error.WriteLine("QueryContextMenu 失败 " + clsid + " 0x" + hrQuery.ToString("X8"));
+                DestroyMenu(menu);
                 return null;
             }
 
@@ -459,7 +469,7 @@ internal static class Program
                 string text = sb.ToString();
                 // The instance is kept with the item because the offset is meaningful only for the
                 // menu that instance built.
-                var candidate = new FoundItem { Menu = cm, RelativeOffset = id - IdFirst, Text = text };
+                var candidate = new FoundItem { Menu = cm, PopupMenu = menu, RelativeOffset = id - IdFirst, Text = text };
                 string candidateNorm = NormalizeForMatch(text);
                 string targetNorm = NormalizeForMatch(targetText);
                 if (candidateNorm == targetNorm)
@@ -472,11 +482,14 @@ internal static class Program
                 }
             }
 
+            // A found item takes the menu along and it is destroyed once the item is used.
+            if (exact == null && ciMatch == null) DestroyMenu(menu);
             return (exact ?? ciMatch);
         }
         catch (Exception ex)
         {
             Console.Error.WriteLine("激活异常 " + clsid + ": " + ex.Message);
+            if (menu != IntPtr.Zero) DestroyMenu(menu);
             return null;
         }
     }
@@ -537,12 +550,14 @@ internal static class Program
         {
             if (cmiPtr != IntPtr.Zero) Marshal.FreeHGlobal(cmiPtr);
             Marshal.FreeHGlobal(dirPtr);
+            DestroyMenu(item.PopupMenu);
         }
     }
 
     private sealed class FoundItem
     {
         public IContextMenu Menu = null!;
+        public IntPtr PopupMenu;
         public uint RelativeOffset;
         public string Text = string.Empty;
     }
@@ -591,6 +606,9 @@ internal static class Program
 
     [DllImport("user32.dll", PreserveSig = true)]
     private static extern IntPtr CreatePopupMenu();
+
+    [DllImport("user32.dll", PreserveSig = true)]
+    private static extern bool DestroyMenu(IntPtr hMenu);
 
     [DllImport("user32.dll", PreserveSig = true)]
     private static extern int GetMenuItemCount(IntPtr hMenu);
