@@ -64,4 +64,23 @@ public sealed class ShellHelperTests
         Assert.Equal(["用记事本打开(&N)", "Save && &Exit"], items.Select(i => i.Text));
         Assert.Equal(["用记事本打开", "Save & Exit"], items.Select(i => i.DisplayText));
     }
+
+    [Fact]
+    public void A_static_verb_command_is_split_at_the_longest_existing_executable_path()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dalmetia verbs " + Guid.NewGuid().ToString("N"))).FullName;
+        try
+        {
+            var tool = Path.Combine(folder, "my tool");
+            File.WriteAllText(tool, "");
+
+            Assert.Equal(tool, ShellStaticVerbLauncher.TryGetExecutable(tool));
+            Assert.Equal(tool, ShellStaticVerbLauncher.TryGetExecutable(tool + " %V"));
+            Assert.Equal(tool, ShellStaticVerbLauncher.TryGetExecutable("\"" + tool + "\" \"%V\""));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }

@@ -35,6 +35,10 @@ public sealed class WindowJobTests : IDisposable
         await taskBar.NewTaskCommand.ExecuteAsync(null);
         Assert.Equal(_app.Browse, taskBar.ActiveTask!.FullPath);
         Assert.Equal([work, _app.Browse], navigated);
+        _app.Dialogs.Answers.Enqueue(work);
+        await taskBar.NewTaskCommand.ExecuteAsync(null);
+        await taskBar.CloseCommand.ExecuteAsync(taskBar.ActiveTask);
+        Assert.Equal([work, _app.Browse, work, _app.Browse], navigated);
 
         var reloaded = new BookmarkService(Path.Combine(_app.Root, "config", "bookmarks.json"));
         await reloaded.LoadAsync();

@@ -1,5 +1,7 @@
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
 namespace DalmeTia.App.Controls;
@@ -181,6 +183,20 @@ public sealed class VirtualizingWrapPanel : VirtualizingPanel {
                 childIndex++;
             }
         }
+    }
+
+    // 源集合删除、替换或移动已实现的项时，同步移除对应的子元素，使子元素顺序与生成器位置保持一致
+    protected override void OnItemsChanged(object sender, ItemsChangedEventArgs args) {
+        switch (args.Action) {
+            case NotifyCollectionChangedAction.Remove:
+            case NotifyCollectionChangedAction.Replace:
+                RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                break;
+            case NotifyCollectionChangedAction.Move:
+                RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
+                break;
+        }
+        base.OnItemsChanged(sender, args);
     }
 
     private void CoerceScrollOffset(double maxOffset) {

@@ -1217,8 +1217,9 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     {
         // The path is trimmed first so a folder source such as "D:\work\sub\" has parent
         // "D:\work". Example: "D:\work\a.txt" with CurrentPath "D:\work\" compares "D:\work" with
-        // "D:\work" and returns true. The comparison ignores case.
-        var sourceDir = Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar));
+        // "D:\work" and returns true. The comparison ignores case. Both sides are trimmed, so in a
+        // drive root "D:\" meets "D:\" as "D:".
+        var sourceDir = Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar))?.TrimEnd(Path.DirectorySeparatorChar);
         var current = (CurrentPath ?? "").TrimEnd(Path.DirectorySeparatorChar);
         return string.Equals(sourceDir, current, StringComparison.OrdinalIgnoreCase);
     }
@@ -1396,7 +1397,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         // comparison ignores case and trailing separators.
         var sources = sourcePaths
             .Where(p => !string.Equals(
-                Path.GetDirectoryName(p.TrimEnd(Path.DirectorySeparatorChar)),
+                Path.GetDirectoryName(p.TrimEnd(Path.DirectorySeparatorChar))?.TrimEnd(Path.DirectorySeparatorChar),
                 destinationFolder.TrimEnd(Path.DirectorySeparatorChar),
                 StringComparison.OrdinalIgnoreCase))
             .ToList();
@@ -1835,6 +1836,9 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         CreateShortcutCommand.NotifyCanExecuteChanged();
         CreateHardLinkCommand.NotifyCanExecuteChanged();
         CreateSymbolicLinkCommand.NotifyCanExecuteChanged();
+        RenameCommand.NotifyCanExecuteChanged();
+        OpenWithCommand.NotifyCanExecuteChanged();
+        PropertiesCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>

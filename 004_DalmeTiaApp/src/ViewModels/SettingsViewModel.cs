@@ -952,6 +952,9 @@ public partial class SettingsViewModel : ObservableObject
         // spacing and animation state until the next change. The autostart registry value is only
         // read again here, never reset.
         Refresh();
+        // The theme is kept in the session, not in storage, so the default theme (the session's
+        // "polar-day") is applied here as the dialog promises.
+        SelectTheme(AppTheme.PolarDay);
         var ws = Application.Current.Resources;
         ws["ItemFontSize"] = _storage.ItemFontSize;
         ws["ItemRowPadding"] = new Thickness(0, _storage.ItemRowSpacing, 0, _storage.ItemRowSpacing);

@@ -106,9 +106,10 @@ public partial class TaskBarViewModel : ObservableObject
         // 若关闭的是当前活动任务，切换到剩余的最后一个任务（如果还有的话）
         if (ActiveTask == task)
         {
-            // This falls back to the last remaining task, or to null when none are left. Setting
-            // ActiveTask directly raises no NavigationRequested; only Activate does.
-            ActiveTask = Tasks.LastOrDefault();
+            // This falls back to the last remaining task, or to null when none are left. Activate
+            // also raises NavigationRequested, so the view follows the new active task.
+            ActiveTask = null;
+            Activate(Tasks.LastOrDefault());
         }
     }
 }

@@ -777,6 +777,10 @@ namespace DalmeTia.App.Views
             var destination = ResolveDestination(e);
             var isMove = ShouldMove(e, destination, sources);
 
+            // The source reads Effects and Handled only while the event is raised, so they are set
+            // before the transfer is awaited.
+            e.Effects = isMove ? DragDropEffects.Move : DragDropEffects.Copy;
+            e.Handled = true;
             var result = await vm.DropTransferAsync(sources, destination, isMove);
             if (result.Success)
             {
@@ -786,8 +790,6 @@ namespace DalmeTia.App.Views
             {
                 await vm.ShowDropMessageAsync(result.Message ?? "拖放失败");
             }
-            e.Effects = result.Success ? (isMove ? DragDropEffects.Move : DragDropEffects.Copy) : DragDropEffects.None;
-            e.Handled = true;
         }
 
         private async void FileList_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
@@ -911,6 +913,8 @@ namespace DalmeTia.App.Views
             }
             else
             {
+                // A builder that served the last menu but was never cached is disposed here too.
+                if (_menuBuilder is not null && !ReferenceEquals(_menuBuilder, _shellCacheBuilder)) _menuBuilder.Dispose();
                 _shellCacheBuilder?.Dispose();
                 _shellCacheBuilder = null;
                 _shellCacheKey = null;

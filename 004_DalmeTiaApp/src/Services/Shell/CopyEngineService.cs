@@ -295,8 +295,9 @@ public static class CopyEngineService
         string directory = Path.Combine(_cacheDirectory, "copy-engine");
         Directory.CreateDirectory(directory);
 
-        // The name carries the local time to the second and the process id.
-        string listFile = Path.Combine(directory, $"{prefix}-{DateTime.Now:yyyyMMddHHmmss}-{Environment.ProcessId}.txt");
+        // The name carries the local time to the second, the process id and a GUID, so two pastes
+        // in the same second each get their own list.
+        string listFile = Path.Combine(directory, $"{prefix}-{DateTime.Now:yyyyMMddHHmmss}-{Environment.ProcessId}-{Guid.NewGuid():N}.txt");
         var builder = new StringBuilder();
         // One path per line, CRLF separated, with a trailing CRLF after the last entry.
         foreach (string source in sources)

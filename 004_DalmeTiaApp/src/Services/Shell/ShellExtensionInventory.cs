@@ -490,10 +490,15 @@ public static class ShellExtensionInventory
                 if (handlers is null) continue;
                 foreach (var childName in handlers.GetSubKeyNames())
                 {
-                    using var child = handlers.OpenSubKey(childName);
-                    // Only the subkey's default value is read as the CLSID; the subkey name serves
-                    // as the display name. A value that is not a parsable GUID skips the subkey.
-                    if (child?.GetValue(null) is not string rawClsid || !Guid.TryParse(rawClsid.Trim(), out var clsid)) continue;
+                    using var child = TryOpenSubKey(handlers, childName);
+                    // The subkey's default value is read as the CLSID; the subkey name serves as
+                    // the display name. A handler registered under its CLSID with an empty default
+                    // value takes the subkey name as its CLSID. A value that is not a parsable GUID
+                    // skips the subkey.
+                    if (child is null) continue;
+                    var rawClsid = child.GetValue(null) as string;
+                    if (string.IsNullOrWhiteSpace(rawClsid)) rawClsid = childName;
+                    if (!Guid.TryParse(rawClsid.Trim(), out var clsid)) continue;
 
                     var mapKey = $"{ShellExtensionKind.ComHandler}|{scope}|{rawClsid.Trim()}";
 
@@ -534,6 +539,22 @@ public static class ShellExtensionInventory
         }
     }
 
+    /// <summary>
+    /// A subkey that can't be opened, such as one with restricted rights, is skipped, so the rest
+    /// of its parent is still read.
+    /// </summary>
+    private static RegistryKey? TryOpenSubKey(RegistryKey parent, string name)
+    {
+        try
+        {
+            return parent.OpenSubKey(name);
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
     private static void EnumerateVerbKey(
         ShellExtensionScope scope,
         string relativeKey,
@@ -549,7 +570,7 @@ public static class ShellExtensionInventory
                 if (shellKey is null) continue;
                 foreach (var childName in shellKey.GetSubKeyNames())
                 {
-                    using var verb = shellKey.OpenSubKey(childName);
+                    using var verb = TryOpenSubKey(shellKey, childName);
                     if (verb is null) continue;
                     var sourceKey = $@"SOFTWARE\Classes\{relativeKey}\{childName}";
                     var visibility = ReadVisibilityNote(verb);

@@ -93,15 +93,13 @@ public static class ShellStaticVerbEnumerator
 
     private static string ReadCommand(RegistryKey verbKey)
     {
-        // The command subkey's default value wins; the verb key's own default value is the
-        // fallback.
+        // The command is the command subkey's default value. The verb key's own default value is
+        // its display name, so a verb with no command subkey has no command.
         using (var commandKey = verbKey.OpenSubKey("command"))
         {
             if (commandKey?.GetValue(null) is string cmd && !string.IsNullOrWhiteSpace(cmd))
                 return cmd.Trim();
         }
-        if (verbKey.GetValue(null) is string inline && !string.IsNullOrWhiteSpace(inline))
-            return inline.Trim();
         return string.Empty;
     }
 

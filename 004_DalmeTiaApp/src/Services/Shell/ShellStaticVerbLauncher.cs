@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace DalmeTia.App.Services.Shell;
 
@@ -66,12 +67,9 @@ public static class ShellStaticVerbLauncher
     private static string ExpandPlaceholders(string template, string folderPath)
     {
         // Placeholders match in any case, so %v and %V are both replaced. Environment variables
-        // are expanded after substitution.
-        return Environment.ExpandEnvironmentVariables(template
-            .Replace("%V", folderPath, StringComparison.OrdinalIgnoreCase)
-            .Replace("%1", folderPath, StringComparison.OrdinalIgnoreCase)
-            .Replace("%W", folderPath, StringComparison.OrdinalIgnoreCase)
-            .Replace("%L", folderPath, StringComparison.OrdinalIgnoreCase));
+        // are expanded first and all placeholders are replaced in one pass, so percent signs in
+        // the substituted folder path are left as they are.
+        return Regex.Replace(Environment.ExpandEnvironmentVariables(template), "%[V1WL]", _ => folderPath, RegexOptions.IgnoreCase);
     }
 
     /// <summary>
@@ -96,9 +94,10 @@ public static class ShellStaticVerbLauncher
             return exe.Length > 0;
         }
 
-        // With no space at all, the whole line is the executable and there are no arguments.
+        // With no space at all, or when the whole line is an existing file, the whole line is the
+        // executable and there are no arguments.
         var firstSpace = line.IndexOf(' ');
-        if (firstSpace < 0)
+        if (firstSpace < 0 || File.Exists(line))
         {
             exe = line;
             return true;

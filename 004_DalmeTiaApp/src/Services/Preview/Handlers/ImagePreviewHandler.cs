@@ -48,6 +48,10 @@ public sealed class ImagePreviewHandler : IPreviewHandler
         BitmapImage image = await Task.Run(() =>
         {
             using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            // The header gives the width, so an image no wider than the limit decodes at its own
+            // size instead of being scaled up.
+            int width = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0].PixelWidth;
+            stream.Position = 0;
             BitmapImage bitmap = new();
             bitmap.BeginInit();
             // Without OnLoad, decoding could be put off until after the using block has disposed
@@ -56,7 +60,10 @@ public sealed class ImagePreviewHandler : IPreviewHandler
             bitmap.CreateOptions = BitmapCreateOptions.None;
             // Only the width is fixed, so the height follows the aspect ratio: a 4000x3000 image
             // decodes to 1600x1200.
-            bitmap.DecodePixelWidth = MaxDecodeDimension;
+            if (width > MaxDecodeDimension)
+            {
+                bitmap.DecodePixelWidth = MaxDecodeDimension;
+            }
             bitmap.StreamSource = stream;
             bitmap.EndInit();
             bitmap.Freeze();

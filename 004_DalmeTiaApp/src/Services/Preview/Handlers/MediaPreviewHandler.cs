@@ -168,6 +168,7 @@ public sealed class MediaPreviewHandler : IPreviewHandler
         TimeSpan? duration = null;
         bool isPlaying = false;
         bool isSeeking = false;
+        bool isTimerUpdate = false;
         // MinValue lets the first seek of a drag go through without throttling.
         DateTime lastSeekTick = DateTime.MinValue;
 
@@ -241,8 +242,8 @@ public sealed class MediaPreviewHandler : IPreviewHandler
         slider.ValueChanged += delegate
         {
             // The timer also sets slider.Value; this guard keeps those updates from seeking the
-            // media to where it already is.
-            if (!isSeeking || !duration.HasValue)
+            // media to where it already is. A click on the track or a key press seeks like a drag.
+            if (isTimerUpdate || !duration.HasValue)
             {
                 return;
             }
@@ -251,7 +252,7 @@ public sealed class MediaPreviewHandler : IPreviewHandler
 
             DateTime now = DateTime.UtcNow;
             // Seeks during a drag are limited to one per 120 ms, about eight per second.
-            if ((now - lastSeekTick).TotalMilliseconds < 120)
+            if (isSeeking && (now - lastSeekTick).TotalMilliseconds < 120)
             {
                 return;
             }
@@ -268,7 +269,9 @@ public sealed class MediaPreviewHandler : IPreviewHandler
                 return;
             }
 
+            isTimerUpdate = true;
             slider.Value = media.Position.TotalSeconds;
+            isTimerUpdate = false;
             currentText.Text = FormatTime(media.Position);
         };
 

@@ -129,13 +129,15 @@ internal sealed class PdfHostClient : IDisposable
 
     /// <summary>
     /// Replies are matched to requests only by order: one line out, then one line in. Callers must
-    /// not overlap calls (the session serialises them with its render lock).
+    /// not overlap calls (the session serialises them with its render lock). Once the command is
+    /// sent its reply is always read, so a cancel can't leave it in the pipe for the next request.
     /// </summary>
     private static async Task<PdfHostResponse> SendAsync(StreamWriter writer, StreamReader reader, string command, CancellationToken cancellationToken)
     {
         await writer.WriteLineAsync(command).ConfigureAwait(false);
         await writer.FlushAsync(cancellationToken).ConfigureAwait(false);
-        var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
+        var line = await reader.ReadLineAsync(CancellationToken.None).ConfigureAwait(false);
+        cancellationToken.ThrowIfCancellationRequested();
         // A null or blank line means the host closed the pipe or exited.
         if (string.IsNullOrWhiteSpace(line))
             throw new IOException("PDF 宿主管道已断开。");

@@ -88,7 +88,8 @@ internal sealed class PdfHostPreviewSession
             for (var i = 0; i < _pageCount; i++)
             {
                 var image = CreatePageImage();
-                var host = new Grid();
+                // The bottom margin is the gap that LayoutPages adds below each page.
+                var host = new Grid { Margin = new Thickness(0, 0, 0, PageGap) };
                 host.Children.Add(image);
                 _stack.Children.Add(host);
                 _images[i] = image;

@@ -5,7 +5,7 @@ namespace DalmeTia.App.Services.Preview.PdfHost;
 /// </summary>
 /// <param name="Ok">Native PDF 是否成功加载并完成当前请求。</param>
 /// <param name="PageCount">PDF 总页数；失败或未加载时为 0。</param>
-/// <param name="Aspects">每页宽高比（width / height），主进程复用它完成虚拟高度 fallback。</param>
+/// <param name="Aspects">每页高宽比（height / width），主进程以视区宽度乘以它得到虚拟页高。</param>
 /// <param name="Png">当前页 PNG 的 base64 文本；不带 data URL 前缀。</param>
 /// <param name="Error">失败原因；成功响应为 null。</param>
 internal sealed record PdfHostResponse
