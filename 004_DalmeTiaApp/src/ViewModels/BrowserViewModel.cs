@@ -51,6 +51,8 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     private readonly Stack<string> _backStack = new();
     private readonly Stack<string> _forwardStack = new();
     private CancellationTokenSource? _loadCts;
+    // The folder that the latest enumeration reads.
+    private string? _loadingPath;
     private CancellationTokenSource? _sizeCts;
     private FileSystemWatcher? _watcher;
     private readonly LinkService _links;
@@ -307,22 +309,26 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     private async Task GoBack()
     {
         if (_backStack.Count == 0 || CurrentPath is null) return;
+        // As in NavigateInternal, the folder is enumerated before CurrentPath or the history
+        // changes, so a folder that is gone or unreadable leaves the tab where it was.
+        var result = await TryEnumerateAsync(_backStack.Peek());
+        if (result is null) return;
         _forwardStack.Push(CurrentPath);
         var back = _backStack.Pop();
-        // CurrentPath changes before the load, so the title, breadcrumbs and watcher switch first
-        // and the items follow when LoadItemsAsync completes.
         CurrentPath = back;
-        await LoadItemsAsync();
+        ApplyItems(result);
     }
 
     [RelayCommand]
     private async Task GoForward()
     {
         if (_forwardStack.Count == 0 || CurrentPath is null) return;
+        var result = await TryEnumerateAsync(_forwardStack.Peek());
+        if (result is null) return;
         _backStack.Push(CurrentPath);
         var forward = _forwardStack.Pop();
         CurrentPath = forward;
-        await LoadItemsAsync();
+        ApplyItems(result);
     }
 
     [RelayCommand]
@@ -550,6 +556,9 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     private async Task LoadItemsAsync()
     {
         if (CurrentPath is null) return;
+        // A refresh of the current folder does not cancel a navigation that is still loading
+        // another folder.
+        if (IsLoading && !string.Equals(_loadingPath, CurrentPath, StringComparison.OrdinalIgnoreCase)) return;
         var result = await TryEnumerateAsync(CurrentPath);
         if (result is not null) ApplyItems(result);
     }
@@ -561,6 +570,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         // the most recent request ever reaches ApplyItems.
         _loadCts?.Cancel();
         _loadCts = new CancellationTokenSource();
+        _loadingPath = path;
 
         IsLoading = true;
         try

@@ -332,7 +332,7 @@ public partial class SearchViewModel : ObservableObject, IDisposable
                     FileName = item.FullPath,
                     UseShellExecute = true
                 };
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
             }
         }
         catch (Exception ex)

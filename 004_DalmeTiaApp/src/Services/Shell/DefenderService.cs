@@ -84,7 +84,7 @@ public static class DefenderService
                     FileName = _mpCmdRunPath!,
                     Arguments = "-Scan -ScanType 3 -File \"" + file + "\"",
                     UseShellExecute = true,
-                });
+                })?.Dispose();
             }
             return true;
         }

@@ -200,9 +200,12 @@ public static class ShellExtensionInventory
         }
         // On a miss the registry scan runs outside the lock so other keys are not blocked. Two
         // callers missing on the same key may both scan, and the later write wins.
+        var startedAt = DateTime.UtcNow;
         var snap = GetSnapshot(selection);
         lock (CacheGate)
         {
+            // A scan that began before the last clear may hold outdated data, so it is not stored.
+            if (startedAt < _lastInvalidateUtc) return snap;
             // The cache size is bounded by dropping every entry once 32 keys exist, not by
             // evicting single entries.
             if (Cache.Count >= 32) Cache.Clear();
@@ -225,16 +228,19 @@ public static class ShellExtensionInventory
     }
 
     /// <summary>
-    /// Any failure is swallowed and the previous snapshot stays cached. The finally block always
-    /// releases the key so a later stale read can queue another refresh.
+    /// Any failure is swallowed and the previous snapshot stays cached. A snapshot whose scan began
+    /// before the last clear is dropped. The finally block always releases the key so a later
+    /// stale read can queue another refresh.
     /// </summary>
     private static void RefreshInBackground(string key, ShellSelectionDescriptor selection)
     {
         try
         {
+            var startedAt = DateTime.UtcNow;
             var snap = GetSnapshot(selection);
             lock (CacheGate)
             {
+                if (startedAt < _lastInvalidateUtc) return;
                 if (Cache.Count >= 32) Cache.Clear();
                 Cache[key] = (snap, DateTime.UtcNow);
             }
@@ -1034,7 +1040,8 @@ public static class ShellExtensionInventory
         var path = ExtractExecutablePath(raw);
         item.ServerType = serverType;
         item.ServerPath = path;
-        item.StatusDetail = $"{hive}/{ViewText(view)}";
+        // A Blocked item keeps the detail that says where it is blocked.
+        if (item.Status != ShellExtensionStatus.Blocked) item.StatusDetail = $"{hive}/{ViewText(view)}";
         FillFileIdentity(item, path);
     }
 

@@ -92,7 +92,12 @@ public static class ShellIconLoader
             using (var local = key.OpenSubKey("LocalServer32"))
             {
                 if (local?.GetValue(null) is string exe && !string.IsNullOrWhiteSpace(exe))
-                    return Environment.ExpandEnvironmentVariables(exe.Trim().Trim('"'));
+                {
+                    // A quoted path may be followed by arguments, so only the quoted part is the path.
+                    var server = exe.Trim();
+                    var closing = server.StartsWith('"') ? server.IndexOf('"', 1) : -1;
+                    return Environment.ExpandEnvironmentVariables(closing > 0 ? server[1..closing] : server.Trim('"'));
+                }
             }
         }
         return null;

@@ -28,14 +28,17 @@ internal static class WindowsShareService
 
             var transferManager = DataTransferManager.As<IDataTransferManagerInterop>();
             // The handler fills the package only when the panel asks for data, using the list
-            // built above.
-            DataTransferManager.FromAbi(transferManager.GetForWindow(hwnd, in DataTransferManagerIid))
-                .DataRequested += (_, args) =>
+            // built above. It removes itself then, so a later share on the same window gets only
+            // its own handler.
+            Windows.Foundation.TypedEventHandler<DataTransferManager, DataRequestedEventArgs>? handler = null;
+            handler = (sender, args) =>
                 {
+                    sender.DataRequested -= handler;
                     var package = args.Request.Data;
                     package.Properties.Title = title;
                     package.SetStorageItems(items);
                 };
+            DataTransferManager.FromAbi(transferManager.GetForWindow(hwnd, in DataTransferManagerIid)).DataRequested += handler;
             // Success means the panel was requested, not that the user actually shared anything.
             transferManager.ShowShareUIForWindow(hwnd);
             return (true, string.Empty);
