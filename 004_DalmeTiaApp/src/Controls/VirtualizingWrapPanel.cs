@@ -185,16 +185,19 @@ public sealed class VirtualizingWrapPanel : VirtualizingPanel {
         }
     }
 
-    // 源集合删除、替换或移动已实现的项时，同步移除对应的子元素，使子元素顺序与生成器位置保持一致
+    // 源集合删除、替换或移动已实现的项时，同步移除对应的子元素，使子元素顺序与生成器位置保持一致；
+    // 未实现的项没有子元素（ItemUICount 为 0），其位置也不指向子元素
     protected override void OnItemsChanged(object sender, ItemsChangedEventArgs args) {
-        switch (args.Action) {
-            case NotifyCollectionChangedAction.Remove:
-            case NotifyCollectionChangedAction.Replace:
-                RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
-                break;
-            case NotifyCollectionChangedAction.Move:
-                RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
-                break;
+        if (args.ItemUICount > 0) {
+            switch (args.Action) {
+                case NotifyCollectionChangedAction.Remove:
+                case NotifyCollectionChangedAction.Replace:
+                    RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                    break;
+                case NotifyCollectionChangedAction.Move:
+                    RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
+                    break;
+            }
         }
         base.OnItemsChanged(sender, args);
     }
