@@ -195,9 +195,9 @@ public sealed class FileSystemService : IFileSystemService
                 else
                 {
                     var targetPath = ResolveFileTarget(source, destinationFolder, conflictAction);
-                    // ResolveFileTarget returns the source itself for Skip on a conflict, so equal
-                    // paths mean nothing is moved or counted.
-                    if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
+                    // ResolveFileTarget returns null for Skip on a conflict, so nothing is moved or
+                    // counted.
+                    if (targetPath is null)
                     {
                         continue;
                     }
@@ -455,8 +455,8 @@ public sealed class FileSystemService : IFileSystemService
         else
         {
             var targetFile = ResolveFileTarget(source, destinationFolder, conflictAction);
-            // The resolver returns the source itself for Skip on a conflict, so nothing is copied.
-            if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(targetFile), StringComparison.OrdinalIgnoreCase))
+            // The resolver returns null for Skip on a conflict, so nothing is copied.
+            if (targetFile is null)
             {
                 return;
             }
@@ -466,7 +466,7 @@ public sealed class FileSystemService : IFileSystemService
         }
     }
 
-    private static string ResolveFileTarget(string sourceFile, string destinationFolder, ConflictAction action)
+    private static string? ResolveFileTarget(string sourceFile, string destinationFolder, ConflictAction action)
     {
         var name = Path.GetFileName(sourceFile);
         var targetPath = Path.Combine(destinationFolder, name);
@@ -477,7 +477,7 @@ public sealed class FileSystemService : IFileSystemService
         return action switch
         {
             ConflictAction.Overwrite => targetPath,
-            ConflictAction.Skip => sourceFile,
+            ConflictAction.Skip => null,
             ConflictAction.Rename => GetUniquePath(targetPath),
             _ => targetPath
         };

@@ -104,16 +104,8 @@ public sealed class BatchRenameTests
         dir.File(first, "first");
         dir.File(second, "second");
         var batch = new BatchFileService(new FileSystemService(NullLogger<FileSystemService>.Instance));
-        RenamePlanItem Rename(string name, string newName) => new()
-        {
-            Item = Item(name, dir.Path),
-            OriginalName = name,
-            OriginalFullPath = dir[name],
-            NewName = newName,
-            NewFullPath = dir[newName],
-        };
 
-        var applied = await batch.ApplyRenameAsync(new RenamePlan { Items = [Rename(first, firstNew), Rename(second, secondNew)] });
+        var applied = await batch.ApplyRenameAsync(new RenamePlan { Items = [Rename(dir, first, firstNew), Rename(dir, second, secondNew)] });
         Assert.Equal(2, applied.SuccessCount);
         Assert.Equal("second", File.ReadAllText(dir[secondNew]));
 

@@ -216,10 +216,6 @@ public sealed class BatchFileService : IBatchFileService
 
                 RecordOutcome(item, operation, results, mappings);
             }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
             catch (Exception ex)
             {
                 await RestoreStagedAsync([(item, tempName)]);

@@ -1128,7 +1128,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         // 剪切时不做此区分，全部交给移动流程。
         var sameFolder = isMove
             ? new List<string>()
-            : sources.Where(IsInCurrentFolder).ToList();
+            : sources.Where(p => IsDirectlyInFolder(p, CurrentPath)).ToList();
         var others = sources.Except(sameFolder).ToList();
 
         try
@@ -1221,16 +1221,16 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// 判断给定路径是否直接位于当前文件夹之内（比较父目录，而非字符串前缀）。
+    /// 判断给定路径是否直接位于指定文件夹之内（比较父目录，而非字符串前缀）。粘贴与拖放共用。
     /// </summary>
-    private bool IsInCurrentFolder(string path)
+    private static bool IsDirectlyInFolder(string path, string? folder)
     {
         // The path is trimmed first so a folder source such as "D:\work\sub\" has parent
-        // "D:\work". Example: "D:\work\a.txt" with CurrentPath "D:\work\" compares "D:\work" with
+        // "D:\work". Example: "D:\work\a.txt" with folder "D:\work\" compares "D:\work" with
         // "D:\work" and returns true. The comparison ignores case. Both sides are trimmed, so in a
         // drive root "D:\" meets "D:\" as "D:".
         var sourceDir = Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar))?.TrimEnd(Path.DirectorySeparatorChar);
-        var current = (CurrentPath ?? "").TrimEnd(Path.DirectorySeparatorChar);
+        var current = (folder ?? "").TrimEnd(Path.DirectorySeparatorChar);
         return string.Equals(sourceDir, current, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -1406,10 +1406,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         // "D:\work\a.txt" onto "D:\work\" removes it, while "D:\other\b.txt" is kept. The
         // comparison ignores case and trailing separators.
         var sources = sourcePaths
-            .Where(p => !string.Equals(
-                Path.GetDirectoryName(p.TrimEnd(Path.DirectorySeparatorChar))?.TrimEnd(Path.DirectorySeparatorChar),
-                destinationFolder.TrimEnd(Path.DirectorySeparatorChar),
-                StringComparison.OrdinalIgnoreCase))
+            .Where(p => !IsDirectlyInFolder(p, destinationFolder))
             .ToList();
 
         if (sources.Count == 0)

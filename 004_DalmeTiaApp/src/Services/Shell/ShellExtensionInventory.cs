@@ -1091,7 +1091,7 @@ public static class ShellExtensionInventory
     /// extension, e.g. C:\Program Files\App\app.exe --open "%1" gives C:\Program Files\App\app.exe.
     /// Failing that, the first space-separated token is returned.
     /// </summary>
-    private static string ExtractExecutablePath(string raw)
+    internal static string ExtractExecutablePath(string raw)
     {
         var expanded = Environment.ExpandEnvironmentVariables(raw.Trim());
         if (expanded.Length == 0) return string.Empty;

@@ -91,13 +91,10 @@ public static class ShellIconLoader
             }
             using (var local = key.OpenSubKey("LocalServer32"))
             {
+                // The value may quote the path and add arguments, so only the executable part is
+                // taken, as the inventory does for the same value.
                 if (local?.GetValue(null) is string exe && !string.IsNullOrWhiteSpace(exe))
-                {
-                    // A quoted path may be followed by arguments, so only the quoted part is the path.
-                    var server = exe.Trim();
-                    var closing = server.StartsWith('"') ? server.IndexOf('"', 1) : -1;
-                    return Environment.ExpandEnvironmentVariables(closing > 0 ? server[1..closing] : server.Trim('"'));
-                }
+                    return ShellExtensionInventory.ExtractExecutablePath(exe);
             }
         }
         return null;
