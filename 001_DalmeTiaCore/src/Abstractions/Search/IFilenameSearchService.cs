@@ -1,3 +1,4 @@
+using DalmeTia.Core.Models.Search;
 using DalmeTia.Core.Options.Search;
 
 namespace DalmeTia.Core.Abstractions.Search;
@@ -6,9 +7,9 @@ namespace DalmeTia.Core.Abstractions.Search;
 public interface IFilenameSearchService
 {
     /// <summary>按 <see cref="FilenameSearchOptions"/> 扫描 <paramref name="scope"/>，返回顺序命中。</summary>
-    IReadOnlyList<Models.Search.SearchResult> Search(
+    IReadOnlyList<SearchResult> Search(
         string text,
-        Models.Search.SearchScope scope,
+        SearchScope scope,
         FilenameSearchOptions options,
         int maxResults,
         CancellationToken cancellationToken = default);
