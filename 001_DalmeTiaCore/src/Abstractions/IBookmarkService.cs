@@ -3,7 +3,7 @@ using DalmeTia.Core.Models;
 namespace DalmeTia.Core.Abstractions;
 
 /// <summary>
-/// 收藏夹与下载任务服务接口（传统 2001-7：AutoOLD.pas、NetworkDownload.pas、ftp.pas）。
+/// 收藏夹与访问任务服务接口（传统 2001-7：AutoOLD.pas、NetworkDownload.pas、ftp.pas）。
 /// </summary>
 public interface IBookmarkService
 {
@@ -11,7 +11,7 @@ public interface IBookmarkService
     IReadOnlyList<FavoriteGroup> Groups { get; }
     /// <summary>收藏夹项列表（只读视图）。</summary>
     IReadOnlyList<FavoriteItem> Items { get; }
-    /// <summary>下载任务列表（只读视图）。</summary>
+    /// <summary>访问任务列表（只读视图）。</summary>
     IReadOnlyList<AccessTask> Tasks { get; }
 
     /// <summary>从存储加载收藏夹数据。</summary>
@@ -31,8 +31,8 @@ public interface IBookmarkService
     /// <summary>通过 ID 删除一个收藏项。</summary>
     void RemoveItem(Guid itemId);
 
-    /// <summary>添加下载任务。</summary>
+    /// <summary>添加访问任务。</summary>
     AccessTask AddTask(string fullPath, string? alias = null);
-    /// <summary>通过 ID 删除一个下载任务。</summary>
+    /// <summary>通过 ID 删除一个访问任务。</summary>
     void RemoveTask(Guid taskId);
 }

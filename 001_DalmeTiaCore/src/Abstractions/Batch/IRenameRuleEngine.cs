@@ -7,6 +7,6 @@ namespace DalmeTia.Core.Abstractions.Batch;
 /// 的批量预览）。</summary>
 public interface IRenameRuleEngine
 {
-    /// <summary>快照名在前、新名在后；未改变名字的项不进计划；冲突项不中止其它项。</summary>
+    /// <summary>快照名在前、新名在后；名字未变的项也进计划，应用时记为跳过；冲突项不中止其它项。</summary>
     RenamePlan BuildPlan(IReadOnlyList<FileSystemItem> items, IReadOnlyList<RenameRule> rules);
 }

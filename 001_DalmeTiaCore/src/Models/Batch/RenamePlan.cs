@@ -9,6 +9,6 @@ public sealed record RenamePlan
     /// <summary>是否存在阻断冲突。</summary>
     public bool HasConflicts { get; init; }
 
-    /// <summary>数字替换实际改变新名称的数量。</summary>
+    /// <summary>新名称与原名称不同（按序数比较）的项数。</summary>
     public long NumberChanged { get; init; }
 }
