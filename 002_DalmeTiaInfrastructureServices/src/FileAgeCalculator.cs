@@ -8,7 +8,7 @@ public sealed class FileAgeCalculator
     private const double Saturation = 0.7843137254901961;
     private const double Lightness = 0.7450980392156863;
 
-    public DalmeTia.Core.Models.FileAgeInfo Calculate(DateTime lastWriteTime, DateTime? now = null)
+    public FileAgeInfo Calculate(DateTime lastWriteTime, DateTime? now = null)
     {
         var referenceTime = now ?? DateTime.Now;
         var age = referenceTime - lastWriteTime;

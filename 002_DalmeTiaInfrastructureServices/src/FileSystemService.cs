@@ -358,7 +358,7 @@ public sealed class FileSystemService : IFileSystemService
             // using block releases the handle at once, leaving a zero-byte file.
             if (File.Exists(fullPath))
                 return FileOperationResult.Fail("同名文件已存在");
-            using ((File.Create(fullPath))) { }
+            using (File.Create(fullPath)) { }
             _logger.LogInformation("已新建文件 {Path}", fullPath);
             return FileOperationResult.Ok(fullPath, 1);
         }, cancellationToken);

@@ -249,7 +249,7 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
             // Subtracting one first gives bijective base-26 with no zero digit: 1 → A, 26 → Z, 27
             // → AA, 28 → AB.
             value -= 1;
-            buffer[--pos] = (char)(baseCharacter + (char)(value % 26));
+            buffer[--pos] = (char)(baseCharacter + value % 26);
             value /= 26;
         }
 
@@ -477,7 +477,7 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
             {
                 // The full-width block sits at a fixed offset of 0xFF01 − 0x21 = 0xFEE0 from
                 // ASCII; for example, U+FF21 becomes 'A'.
-                chars[i] = (char)(ch - (char)(0xFF01 - 0x21));
+                chars[i] = (char)(ch - (0xFF01 - 0x21));
             }
             else if (ch == '　')
             {

@@ -559,16 +559,16 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
 
         // Trailing separators are trimmed so a folder path like C:\Data\ yields Data rather than
         // an empty name.
-        var name = System.IO.Path.GetFileName(fullPath.TrimEnd(
-            System.IO.Path.DirectorySeparatorChar,
-            System.IO.Path.AltDirectorySeparatorChar));
+        var name = Path.GetFileName(fullPath.TrimEnd(
+            Path.DirectorySeparatorChar,
+            Path.AltDirectorySeparatorChar));
         return new FileSystemItem
         {
             FullPath = fullPath,
             Name = name,
             Kind = isDirectory ? FileSystemItemKind.Folder : FileSystemItemKind.File,
-            Extension = isDirectory ? null : System.IO.Path.GetExtension(fullPath).ToLowerInvariant(),
-            DirectoryPath = System.IO.Directory.GetParent(fullPath)?.FullName,
+            Extension = isDirectory ? null : Path.GetExtension(fullPath).ToLowerInvariant(),
+            DirectoryPath = Directory.GetParent(fullPath)?.FullName,
             IsHidden = false,
             IsSystem = false,
             IsReadOnly = false,
@@ -589,12 +589,12 @@ public sealed class EverythingIpcClient : IEverythingClient, IDisposable
             // With root C:\Data\, the paths C:\Data and C:\Data\a.txt match, but C:\Database does
             // not, because a separator must follow the root.
             var normalized = root.TrimEnd(
-                System.IO.Path.DirectorySeparatorChar,
-                System.IO.Path.AltDirectorySeparatorChar);
+                Path.DirectorySeparatorChar,
+                Path.AltDirectorySeparatorChar);
             if (string.Equals(fullPath, normalized, StringComparison.OrdinalIgnoreCase))
                 return true;
-            if (fullPath.StartsWith(normalized + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-                fullPath.StartsWith(normalized + System.IO.Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (fullPath.StartsWith(normalized + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                fullPath.StartsWith(normalized + Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return true;
         }
         return false;
