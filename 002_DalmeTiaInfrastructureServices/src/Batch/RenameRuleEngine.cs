@@ -266,12 +266,12 @@ public sealed class RenameRuleEngine : IRenameRuleEngine
         }
 
         var builder = new StringBuilder(8);
-        foreach (var (numeral, symbol) in RomanTable)
+        foreach (var (number, numeral) in RomanTable)
         {
-            while (value >= numeral)
+            while (value >= number)
             {
-                builder.Append(symbol);
-                value -= numeral;
+                builder.Append(numeral);
+                value -= number;
             }
         }
 
