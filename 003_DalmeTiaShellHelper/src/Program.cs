@@ -310,9 +310,9 @@ internal static class Program
             Console.Error.WriteLine($"[dump] QueryContextMenu hr=0x{hrQ:X8}");
             // Gives handlers that fill their menu on WM_INITMENUPOPUP a chance to do so before the
             // items are read.
-            if (cm is IContextMenu3 cm3cb)
+            if (cm is IContextMenu3 cm3)
             {
-                cm3cb.HandleMenuMsg2(WM_INITMENUPOPUP, menu, IntPtr.Zero, out _);
+                cm3.HandleMenuMsg2(WM_INITMENUPOPUP, menu, IntPtr.Zero, out _);
             }
             int cnt = GetMenuItemCount(menu);
             Console.WriteLine($"COUNT={cnt}");
@@ -363,8 +363,8 @@ internal static class Program
                 Console.Error.WriteLine("[one] 创建实例失败");
                 return 12;
             }
-            var initOne = (IShellExtInit)instance;
-            int hrInit = initOne.Initialize(folderPidl, dataObject, IntPtr.Zero);
+            var init = (IShellExtInit)instance;
+            int hrInit = init.Initialize(folderPidl, dataObject, IntPtr.Zero);
             Console.Error.WriteLine($"[one] Init hr=0x{hrInit:X8}");
             var cm = (IContextMenu)instance;
             menu = CreatePopupMenu();
@@ -376,9 +376,9 @@ internal static class Program
                 Console.WriteLine("COUNT=0");
                 return 11;
             }
-            if (instance is IContextMenu3 cm3one)
+            if (instance is IContextMenu3 cm3)
             {
-                cm3one.HandleMenuMsg2(WM_INITMENUPOPUP, menu, IntPtr.Zero, out _);
+                cm3.HandleMenuMsg2(WM_INITMENUPOPUP, menu, IntPtr.Zero, out _);
             }
             int cnt = GetMenuItemCount(menu);
             Console.WriteLine("COUNT=" + cnt);
