@@ -111,7 +111,7 @@ internal static class Program
                 Console.Error.WriteLine("--dump 需要 --folder");
                 return 12;
             }
-            return RunDumpBackground(folderPath!, ownerHwnd);
+            return RunDumpBackground(folderPath, ownerHwnd);
         }
 
         if (dumpOne && string.IsNullOrEmpty(folderPath))
@@ -208,7 +208,7 @@ internal static class Program
                 return 0;
             }
 
-            int hrInvoke = InvokeItem(found, ownerHwnd, folderPath!);
+            int hrInvoke = InvokeItem(found, ownerHwnd, folderPath);
             Console.WriteLine($"INVOKE hr=0x{hrInvoke:X8}");
             // Any HRESULT other than S_OK, S_FALSE included, maps to exit code 11.
             return hrInvoke == S_OK ? 0 : 11;
@@ -258,9 +258,8 @@ internal static class Program
             }
 
             var assocCls = new Guid("A07034FD-6CAA-4954-AC3F-97A27216F98A");
-            // This is the IID of IQueryAssociations as declared below. The created object becomes
-            // the menu's association info.
-            var assocIid = new Guid("C46CA590-3C3F-11D2-BEE6-0000F805CA57");
+            // The created object becomes the menu's association info.
+            var assocIid = typeof(IQueryAssociations).GUID;
             int hrAssoc = AssocCreate(assocCls, ref assocIid, out assoc);
             Console.Error.WriteLine($"[dump] AssocCreate hr=0x{hrAssoc:X8}");
             if (hrAssoc < 0 || assoc == IntPtr.Zero)
@@ -484,7 +483,7 @@ internal static class Program
 
             // A found item takes the menu along and it is destroyed once the item is used.
             if (exact == null && ciMatch == null) DestroyMenu(menu);
-            return (exact ?? ciMatch);
+            return exact ?? ciMatch;
         }
         catch (Exception ex)
         {
