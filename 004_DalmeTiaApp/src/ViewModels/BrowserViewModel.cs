@@ -1540,8 +1540,8 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         // Example: "C:\" becomes "C:\\" inside quotes, so the closing quote follows an even number
         // of backslashes and still ends the argument. "D:\data" is quoted unchanged. Any path
         // ending in a backslash is doubled, not only drive roots.
-        var trimmed = path.EndsWith('\\') ? path + "\\" : path;
-        return "\"" + trimmed + "\"";
+        var escaped = path.EndsWith('\\') ? path + "\\" : path;
+        return "\"" + escaped + "\"";
     }
 
     [RelayCommand(CanExecute = nameof(CanProperties))]

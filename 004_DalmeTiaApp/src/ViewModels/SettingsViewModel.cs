@@ -493,11 +493,11 @@ public partial class SettingsViewModel : ObservableObject
         if (_isLoading) return;
         // Writing application-level resources updates every bound list immediately, before the
         // value is persisted.
-        var ws = Application.Current.Resources;
-        ws["ItemFontSize"] = ItemFontSize;
+        var resources = Application.Current.Resources;
+        resources["ItemFontSize"] = ItemFontSize;
         // Row spacing is applied as equal top and bottom padding. For example, "loose" (5) gives
         // Thickness(0,5,0,5).
-        ws["ItemRowPadding"] = new Thickness(0, ItemRowSpacing, 0, ItemRowSpacing);
+        resources["ItemRowPadding"] = new Thickness(0, ItemRowSpacing, 0, ItemRowSpacing);
         // The particle service is toggled only when its state differs from the switch.
         if (_particleService.IsAnimationEnabled != EnableAnimations)
         {
@@ -955,9 +955,9 @@ public partial class SettingsViewModel : ObservableObject
         // The theme is kept in the session, not in storage, so the default theme (the session's
         // "polar-day") is applied here as the dialog promises.
         SelectTheme(AppTheme.PolarDay);
-        var ws = Application.Current.Resources;
-        ws["ItemFontSize"] = _storage.ItemFontSize;
-        ws["ItemRowPadding"] = new Thickness(0, _storage.ItemRowSpacing, 0, _storage.ItemRowSpacing);
+        var resources = Application.Current.Resources;
+        resources["ItemFontSize"] = _storage.ItemFontSize;
+        resources["ItemRowPadding"] = new Thickness(0, _storage.ItemRowSpacing, 0, _storage.ItemRowSpacing);
         if (_particleService.IsAnimationEnabled != _storage.EnableAnimations)
         {
             _particleService.SetAnimationEnabled(_storage.EnableAnimations);

@@ -1935,7 +1935,7 @@ namespace DalmeTia.App.Views
                 // match every entry.
                 var represented = display.Length > 1 && nativeText.Any(t => t.Contains(display))
                     || provider.Length > 2 && nativeText.Any(t => t.Contains(provider));
-                var state = item.ScopeText + " · " + item.MenuLabelTitle;
+                var label = item.ScopeText + " · " + item.MenuLabelTitle;
                 var detail = item.MenuLabelStatus;
                 // An item counts as disabled in the main menu only if a native node with an
                 // extension status is disabled or health-blocked and its text contains the same
@@ -1952,11 +1952,11 @@ namespace DalmeTia.App.Views
 
                 // Labels are deduplicated after normalization, so two entries that differ only in
                 // case or spacing still get different labels.
-                state = EnsureUniqueInventoryLabel(state, item, seenLabels);
+                label = EnsureUniqueInventoryLabel(label, item, seenLabels);
                 var node = new ShellMenuItem
                 {
                     Kind = ShellMenuItemKind.Custom,
-                    Text = state,
+                    Text = label,
                     StatusNote = "（" + detail + "）",
                     IsEnabled = false,
                 };
@@ -2596,8 +2596,8 @@ namespace DalmeTia.App.Views
             // Ctrl forces a copy and Shift forces a move. Otherwise the files move when the first
             // source and the destination share a root. C:\a to C:\b moves, C:\a to D:\ copies.
             // Only the first source is compared.
-            var none = (e.KeyStates & DragDropKeyStates.ControlKey) != 0;
-            if (none)
+            var forceCopy = (e.KeyStates & DragDropKeyStates.ControlKey) != 0;
+            if (forceCopy)
             {
                 return false;
             }

@@ -708,12 +708,12 @@ public partial class MainWindow : FluentWindow
         _quoteText.Opacity = 0;
         _quoteText.Visibility = Visibility.Visible;
         // The new quote fades in over 0.6 s.
-        var label = new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.6))
+        var fadeIn = new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.6))
         {
             FillBehavior = System.Windows.Media.Animation.FillBehavior.HoldEnd
         };
-        label.Completed += (_, _) => _quoteText.Opacity = 1;
-        _quoteText.BeginAnimation(UIElement.OpacityProperty, label);
+        fadeIn.Completed += (_, _) => _quoteText.Opacity = 1;
+        _quoteText.BeginAnimation(UIElement.OpacityProperty, fadeIn);
         if (_quoteTimer is not null)
         {
             // The interval is read again so that a change made during the dissolve takes effect.

@@ -66,20 +66,20 @@ public sealed class ParticleEngine : IDisposable
     /// Whether a gradient is built depends on the kind at the moment of this call. SetKind does not
     /// rebuild it, so call this again after switching kind.
     /// </summary>
-    public void SetBackground(Color background, Color background2)
+    public void SetBackground(Color background, Color gradientEnd)
     {
         _background = background;
-        _background2 = background2;
+        _background2 = gradientEnd;
         var brush = new SolidColorBrush(background);
         // Frozen brushes are immutable and can be shared across render passes without change
         // tracking.
         brush.Freeze();
         _backgroundBrush = brush;
-        if (_kind == ParticleKind.Autumn && background != background2)
+        if (_kind == ParticleKind.Autumn && background != gradientEnd)
         {
-            // An angle of 90 gives a vertical gradient, with background at the top and background2
+            // An angle of 90 gives a vertical gradient, with background at the top and gradientEnd
             // at the bottom.
-            var gradient = new LinearGradientBrush(background, background2, 90);
+            var gradient = new LinearGradientBrush(background, gradientEnd, 90);
             gradient.Freeze();
             _backgroundGradient = gradient;
         }
@@ -346,7 +346,7 @@ public sealed class ParticleEngine : IDisposable
 
         if (_kind == ParticleKind.Stars)
         {
-            for (var count = 0; count < StarCount; count++)
+            for (var i = 0; i < StarCount; i++)
             {
                 // Stars are spread uniformly at random. BaseAlpha ± Amp ranges from 0 to 1.25 and
                 // is clamped when rendered. Tint indexes _starSprites, so those sprites must exist
@@ -377,13 +377,13 @@ public sealed class ParticleEngine : IDisposable
         }
 
         // Scales with area between 60 and 190. For example, 1280×720 gives 921,600 / 9000 ≈ 102.
-        var count2 = System.Math.Min(MaxParticles, System.Math.Max(60, (int)(_width * _height / 9000f)));
+        var count = System.Math.Min(MaxParticles, System.Math.Max(60, (int)(_width * _height / 9000f)));
 
         switch (_kind)
         {
             case ParticleKind.Winter:
                 // 85% of the base count, e.g. 102 → 86 flakes, all placed on screen.
-                foreach (var point in PlaceEvenly((int)(count2 * 0.85), 0, _width, 0, _height))
+                foreach (var point in PlaceEvenly((int)(count * 0.85), 0, _width, 0, _height))
                 {
                     var x = point.X;
                     var y = point.Y;
@@ -403,7 +403,7 @@ public sealed class ParticleEngine : IDisposable
             case ParticleKind.Spring:
                 // The y range starts one full height above the view, so about half the petals fall
                 // in later instead of all being visible at once.
-                foreach (var point in PlaceEvenly(System.Math.Max(50, (int)(count2 * 0.8)), -20, _width, -_height, _height))
+                foreach (var point in PlaceEvenly(System.Math.Max(50, (int)(count * 0.8)), -20, _width, -_height, _height))
                 {
                     var x = point.X;
                     var y = point.Y;
@@ -424,7 +424,7 @@ public sealed class ParticleEngine : IDisposable
 
             case ParticleKind.Autumn:
                 // Leaves use 42% of the base count with a floor of 30, e.g. 102 → 42.
-                foreach (var point in PlaceEvenly(System.Math.Max(30, (int)(count2 * 0.42)), -30, _width, -_height, _height))
+                foreach (var point in PlaceEvenly(System.Math.Max(30, (int)(count * 0.42)), -30, _width, -_height, _height))
                 {
                     var x = point.X;
                     var y = point.Y;

@@ -190,8 +190,8 @@ public static class ShellExtensionInventory
         {
             if (Cache.TryGetValue(key, out var entry))
             {
-                var stale = DateTime.UtcNow - entry.At;
-                if (stale >= CacheTtl && Refreshing.Add(key))
+                var age = DateTime.UtcNow - entry.At;
+                if (age >= CacheTtl && Refreshing.Add(key))
                 {
                     Task.Run(() => RefreshInBackground(key, selection));
                 }
