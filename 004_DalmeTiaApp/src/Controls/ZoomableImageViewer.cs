@@ -28,7 +28,7 @@ public sealed class ZoomableImageViewer : Grid, IDisposable {
         group.Children.Add(_scale);
         group.Children.Add(_translate);
 
-        var image = new System.Windows.Controls.Image {
+        _image = new System.Windows.Controls.Image {
             Source = source,
             Stretch = Stretch.Uniform,
             StretchDirection = StretchDirection.DownOnly,
@@ -36,7 +36,6 @@ public sealed class ZoomableImageViewer : Grid, IDisposable {
             RenderTransform = group,
             RenderTransformOrigin = new Point(0.5, 0.5),
         };
-        _image = image;
 
         Children.Add(_image);
 

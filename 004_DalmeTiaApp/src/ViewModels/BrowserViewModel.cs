@@ -314,8 +314,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         var result = await TryEnumerateAsync(_backStack.Peek());
         if (result is null) return;
         _forwardStack.Push(CurrentPath);
-        var back = _backStack.Pop();
-        CurrentPath = back;
+        CurrentPath = _backStack.Pop();
         ApplyItems(result);
     }
 
@@ -326,8 +325,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         var result = await TryEnumerateAsync(_forwardStack.Peek());
         if (result is null) return;
         _backStack.Push(CurrentPath);
-        var forward = _forwardStack.Pop();
-        CurrentPath = forward;
+        CurrentPath = _forwardStack.Pop();
         ApplyItems(result);
     }
 

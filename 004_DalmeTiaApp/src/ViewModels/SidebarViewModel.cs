@@ -42,8 +42,7 @@ public partial class SidebarViewModel : ObservableObject
     public async Task InitializeAsync()
     {
         await _bookmarks.LoadAsync().ConfigureAwait(false);
-        var drives = await _fileSystem.GetDrivesAsync().ConfigureAwait(false);
-        Drives = drives;
+        Drives = await _fileSystem.GetDrivesAsync().ConfigureAwait(false);
 
         // ConfigureAwait(false) lets the code above resume on a pool thread, so the rebuild of the
         // bound Groups collection is sent to the UI dispatcher. Without an application dispatcher

@@ -1222,12 +1222,11 @@ namespace DalmeTia.App.Views
             menu.Placement = PlacementMode.MousePoint;
             menu.IsOpen = true;
             Log.Information("[右键] 菜单已显式弹出，立即 IsOpen={IsOpen}", menu.IsOpen);
-            var menuForCheck = menu;
             // The deferred check only logs whether the menu is still open after the dispatcher
             // drains.
             Dispatcher.BeginInvoke(() =>
             {
-                Log.Information("[右键] 延后检查 IsOpen={IsOpen}", menuForCheck.IsOpen);
+                Log.Information("[右键] 延后检查 IsOpen={IsOpen}", menu.IsOpen);
             }, DispatcherPriority.Background);
         }
 
@@ -2379,10 +2378,9 @@ namespace DalmeTia.App.Views
 
             if (node.Kind == ShellMenuItemKind.Shell)
             {
-                var capturedNode = node;
                 // Shell items run through Click with their own node. Only built-in items use
                 // Command.
-                item.Click += (_, _) => InvokeShellItem(builder, capturedNode);
+                item.Click += (_, _) => InvokeShellItem(builder, node);
             }
             else
             {
@@ -2407,7 +2405,6 @@ namespace DalmeTia.App.Views
 
             if (node.IsNativeLazySubMenu)
             {
-                var capturedNode = node;
                 // As below, the collapsed placeholder makes WPF draw the item as a submenu.
                 var placeholder = new Separator { Visibility = Visibility.Collapsed };
                 item.Items.Add(placeholder);
@@ -2415,9 +2412,9 @@ namespace DalmeTia.App.Views
                 {
                     // Native children are appended only when the builder reports that it expanded
                     // the submenu.
-                    if (builder is not null && builder.EnsureSubMenuExpanded(capturedNode))
+                    if (builder is not null && builder.EnsureSubMenuExpanded(node))
                     {
-                        foreach (var child in capturedNode.Children)
+                        foreach (var child in node.Children)
                         {
                             item.Items.Add(BuildMenuItem(child, builder));
                         }
@@ -2427,7 +2424,6 @@ namespace DalmeTia.App.Views
             }
             else if (node.IsManagedLazySubMenu)
             {
-                var capturedNode = node;
                 // The collapsed placeholder gives the item a child so WPF draws it as a submenu.
                 // It is removed after the first real expansion.
                 var placeholder = new Separator { Visibility = Visibility.Collapsed };
@@ -2441,7 +2437,7 @@ namespace DalmeTia.App.Views
                         return;
                     }
                     expanded = true;
-                    foreach (var child in capturedNode.Children)
+                    foreach (var child in node.Children)
                     {
                         item.Items.Add(BuildMenuItem(child, builder));
                     }

@@ -110,7 +110,6 @@ public partial class MainWindow : FluentWindow
                 .OrderByDescending(f => f.PixelWidth)
                 .First();
             picked.Freeze();
-            var titleSource = picked;
             var header = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -119,7 +118,7 @@ public partial class MainWindow : FluentWindow
             };
             var image = new Image
             {
-                Source = titleSource,
+                Source = picked,
                 Width = 22,
                 Height = 22,
                 SnapsToDevicePixels = true,

@@ -57,8 +57,6 @@ public sealed class ParticleEngine : IDisposable
     private BitmapSource[] _shapeSprites = System.Array.Empty<BitmapSource>();
     private BitmapSource[][] _starSprites = System.Array.Empty<BitmapSource[]>();
 
-    private Color _background = Colors.Transparent;
-    private Color _background2 = Colors.Transparent;
     private Brush _backgroundBrush = Brushes.Transparent;
     private Brush? _backgroundGradient;
 
@@ -68,8 +66,6 @@ public sealed class ParticleEngine : IDisposable
     /// </summary>
     public void SetBackground(Color background, Color gradientEnd)
     {
-        _background = background;
-        _background2 = gradientEnd;
         var brush = new SolidColorBrush(background);
         // Frozen brushes are immutable and can be shared across render passes without change
         // tracking.
@@ -385,12 +381,10 @@ public sealed class ParticleEngine : IDisposable
                 // 85% of the base count, e.g. 102 → 86 flakes, all placed on screen.
                 foreach (var point in PlaceEvenly((int)(count * 0.85), 0, _width, 0, _height))
                 {
-                    var x = point.X;
-                    var y = point.Y;
                     _snows.Add(new Snow
                     {
-                        X = x,
-                        Y = y,
+                        X = point.X,
+                        Y = point.Y,
                         R = Random(1.3, 3.2),
                         Vy = Random(0.5, 1.9),
                         Vx = Random(-0.35, 0.35),
@@ -405,12 +399,10 @@ public sealed class ParticleEngine : IDisposable
                 // in later instead of all being visible at once.
                 foreach (var point in PlaceEvenly(System.Math.Max(50, (int)(count * 0.8)), -20, _width, -_height, _height))
                 {
-                    var x = point.X;
-                    var y = point.Y;
                     _petals.Add(new Petal
                     {
-                        X = x,
-                        Y = y,
+                        X = point.X,
+                        Y = point.Y,
                         Sprite = PickSpriteIndex(),
                         Vy = Random(0.35, 0.8),
                         Vmax = Random(1.1, 2.0),
@@ -426,12 +418,10 @@ public sealed class ParticleEngine : IDisposable
                 // Leaves use 42% of the base count with a floor of 30, e.g. 102 → 42.
                 foreach (var point in PlaceEvenly(System.Math.Max(30, (int)(count * 0.42)), -30, _width, -_height, _height))
                 {
-                    var x = point.X;
-                    var y = point.Y;
                     _leaves.Add(new Leaf
                     {
-                        X = x,
-                        Y = y,
+                        X = point.X,
+                        Y = point.Y,
                         Sprite = PickSpriteIndex(),
                         Vy = Random(0.55, 1.5),
                         Vx = Random(-0.8, 0.8),

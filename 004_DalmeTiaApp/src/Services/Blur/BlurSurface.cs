@@ -30,11 +30,8 @@ public static class BlurSurface
         // Alpha swings ±0.1 around ImitationAlpha. Strength 0 gives 0.78, 100 gives 0.98, and 50
         // gives 0.88, which becomes byte 224.
         double alpha = Math.Clamp(ImitationAlpha + (factor - 0.5) * 0.2, 0.0, 1.0);
-        double r = themeColor.R;
-        double g = themeColor.G;
-        double b = themeColor.B;
         byte aByte = (byte)Math.Clamp((int)Math.Round(alpha * 255), 0, 255);
-        var brush = new SolidColorBrush(Color.FromArgb(aByte, (byte)r, (byte)g, (byte)b));
+        var brush = new SolidColorBrush(Color.FromArgb(aByte, themeColor.R, themeColor.G, themeColor.B));
         // Frozen brushes are read-only and can be shared across threads.
         brush.Freeze();
         return brush;

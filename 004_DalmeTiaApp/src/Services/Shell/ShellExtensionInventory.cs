@@ -695,9 +695,8 @@ public static class ShellExtensionInventory
                 foreach (var itemType in extension.Descendants().Where(e => e.Name.LocalName == "ItemType"))
                 {
                     var type = itemType.Attribute("Type")?.Value ?? string.Empty;
-                    foreach (var mappedScope in MapPackagedItemType(type))
+                    foreach (var scope in MapPackagedItemType(type))
                     {
-                        var scope = mappedScope;
                         if (!requestedScopes.Contains(scope) || !PackagedTypeApplies(type, scope, selectedExtensions)) continue;
                         foreach (var verb in itemType.Descendants().Where(e => e.Name.LocalName == "Verb"))
                         {
@@ -796,8 +795,7 @@ public static class ShellExtensionInventory
         var extension = string.Empty;
         if (normalized.StartsWith(@"SystemFileAssociations\", StringComparison.OrdinalIgnoreCase))
         {
-            var raw = normalized;
-            extension = raw[(@"SystemFileAssociations\".Length)..];
+            extension = normalized[@"SystemFileAssociations\".Length..];
         }
         else if (normalized.StartsWith('.'))
         {

@@ -74,7 +74,7 @@ public sealed class MarkdownPreviewHandler : IPreviewHandler
             text += $"{Environment.NewLine}{Environment.NewLine}—— 文件较大，仅渲染前 {MaxBytes / 1048576} MB 内容 ——";
         }
 
-        var viewer = new FlowDocumentScrollViewer
+        return new FlowDocumentScrollViewer
         {
             Document = MarkdownFlowDocumentRenderer.Render(text),
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -82,7 +82,5 @@ public sealed class MarkdownPreviewHandler : IPreviewHandler
             Background = System.Windows.Media.Brushes.Transparent,
             BorderThickness = new Thickness(0),
         };
-
-        return viewer;
     }
 }
