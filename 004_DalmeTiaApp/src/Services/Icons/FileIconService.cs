@@ -33,7 +33,7 @@ public sealed class FileIconService : IFileIconService
     public Task<BitmapSource?> GetIconAsync(string path, bool isFolder, CancellationToken cancellationToken = default)
     {
         // Every folder shares one key, whatever its path.
-        var key = isFolder ? "__folder__" : FileIconCacheKey.ForFile(path);
+        var key = isFolder ? FileIconCacheKey.FolderKey : FileIconCacheKey.ForFile(path);
 
         // Only non-null icons are cached, so a failed extraction is retried on the next request.
         if (_cache.TryGet(key, out var cached)) return Task.FromResult(cached);

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using DalmeTia.App.Enums;
+using DalmeTia.Core.Storage;
 using Microsoft.Win32;
 
 namespace DalmeTia.App.Services.Shell;
@@ -292,7 +293,7 @@ public static class CopyEngineService
 
     private static string WriteListFile(IReadOnlyList<string> sources, string prefix)
     {
-        string directory = Path.Combine(_cacheDirectory, "copy-engine");
+        string directory = Path.Combine(_cacheDirectory, CacheLayout.CopyEngineFolder);
         Directory.CreateDirectory(directory);
 
         // The name carries the local time to the second, the process id and a GUID, so two pastes
