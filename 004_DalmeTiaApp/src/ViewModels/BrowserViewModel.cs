@@ -75,7 +75,7 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     private bool isLoading;
 
     /// <summary>
-    /// 由 <see cref="TabsViewModel"/> 的选中切换驱动。
+    /// 由 <see cref="PaneViewModel"/> 的选中切换驱动。
     /// </summary>
     [ObservableProperty]
     private bool isActive;
@@ -2076,7 +2076,6 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     {
         if (SelectedItems.Count == 0) return;
 
-        // IMPORTANT: preserve the “confirm before delete” setting.
         if (_storage.ConfirmBeforeDelete)
         {
             var confirm = await _dialog.ConfirmAsync(
@@ -2183,7 +2182,6 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
 
         if (string.IsNullOrWhiteSpace(newName)) return;
 
-        // IMPORTANT: preserve the “warn on extension change” setting.
         if (_storage.WarnOnExtensionChange && HasExtensionChanged(target, newName))
         {
             var confirm = await _dialog.ConfirmAsync(

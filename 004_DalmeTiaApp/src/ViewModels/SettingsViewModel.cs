@@ -44,7 +44,7 @@ public partial class SettingsViewModel : ObservableObject
     private bool _applyingAutoStart;
     private bool _applyingElevation;
 
-    /// <summary>可选的主题定义列表（固定三款）。</summary>
+    /// <summary>可选的主题定义列表。</summary>
     public IReadOnlyList<ThemeDefinition> Themes => ThemeDefinition.All;
 
     /// <summary>导航栏的设置分区项（顺序：常规外观 / 示图预览 / 软件动效 / 缓存管理 / 高级功能 / 关于软件）。</summary>
@@ -83,7 +83,7 @@ public partial class SettingsViewModel : ObservableObject
         new(SortDirection.Descending, "降序")
     ];
 
-    /// <summary>行高档位选项（写入 <see cref="Controls.FileBrowserView"/> 资源 <c>ItemRowPadding</c> 上下边距）。</summary>
+    /// <summary>行高档位选项（写入 <see cref="Views.BrowserView"/> 资源 <c>ItemRowPadding</c> 上下边距）。</summary>
     public IReadOnlyList<RowSpacingOption> RowSpacingOptions { get; } =
     [
         new(1, "紧凑"),
@@ -260,7 +260,7 @@ public partial class SettingsViewModel : ObservableObject
     /// <summary>文件名与列表行字号（FileBrowser 内 Name 列）：控制 XAML <c>ItemFontSize</c>。</summary>
     [ObservableProperty] private double _itemFontSize = 13;
 
-    /// <summary>行上下额外间距（写入 <see cref="Controls.FileBrowserView"/> 资源 <c>ItemRowPadding</c>），与 <see cref="RowSpacingOptions"/> 档位一致。</summary>
+    /// <summary>行上下额外间距（写入 <see cref="Views.BrowserView"/> 资源 <c>ItemRowPadding</c>），与 <see cref="RowSpacingOptions"/> 档位一致。</summary>
     [ObservableProperty] private int _itemRowSpacing = 2;
 
     /// <summary>启用界面动画。</summary>
