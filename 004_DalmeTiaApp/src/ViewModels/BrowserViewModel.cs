@@ -15,6 +15,8 @@ using DalmeTia.App.Services.Shell;
 using DalmeTia.App.Services.Storage;
 using Wpf.Ui.Controls;
 using DalmeTia.Core.Abstractions;
+using DalmeTia.Core.Abstractions.FolderSize;
+using DalmeTia.Core.Abstractions.Tags;
 using DalmeTia.Core.Enums;
 using DalmeTia.Core.Models;
 using DalmeTia.Infrastructure.Services.Links;
@@ -57,8 +59,8 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
     private FileSystemWatcher? _watcher;
     private readonly LinkService _links;
     private readonly ProcessLauncher _processLauncher;
-    private readonly Core.Abstractions.FolderSize.IFolderSizeService _folderSize;
-    private readonly Core.Abstractions.Tags.IFileTagService _tags;
+    private readonly IFolderSizeService _folderSize;
+    private readonly IFileTagService _tags;
     private readonly IStorageManager _storage;
     private readonly ILogger<BrowserViewModel> _logger;
 
@@ -159,8 +161,8 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
         ShortcutService shortcuts,
         LinkService links,
         ProcessLauncher processLauncher,
-        Core.Abstractions.FolderSize.IFolderSizeService folderSize,
-        Core.Abstractions.Tags.IFileTagService tags,
+        IFolderSizeService folderSize,
+        IFileTagService tags,
         IStorageManager storage,
         ILogger<BrowserViewModel> logger)
     {

@@ -262,7 +262,7 @@ public partial class PaneView : UserControl
         if (TabStripScrollViewer.ScrollableWidth <= 0 || e.Delta == 0) return;
         var step = 48.0;
         // One notch (Delta 120) moves 48px. Wheel-up (positive delta) scrolls left.
-        double next = TabStripScrollViewer.HorizontalOffset - (e.Delta / 120.0) * step;
+        double next = TabStripScrollViewer.HorizontalOffset - e.Delta / 120.0 * step;
         TabStripScrollViewer.ScrollToHorizontalOffset(next);
         e.Handled = true;
     }

@@ -121,7 +121,7 @@ internal static class PdfPreviewHostRunner
                         document ??= await LoadDocumentAsync(filePath).ConfigureAwait(false);
                         // The index must parse and lie in [0, PageCount). Otherwise an error reply
                         // is sent and the loop carries on.
-                        if (!int.TryParse(command[("RENDER ".Length)..].Trim(), out index) ||
+                        if (!int.TryParse(command["RENDER ".Length..].Trim(), out index) ||
                             index < 0 || index >= (int)document.PageCount)
                         {
                             throw new ArgumentOutOfRangeException("pageIndex", "页码超出范围。");
