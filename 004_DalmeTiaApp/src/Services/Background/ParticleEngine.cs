@@ -54,8 +54,8 @@ public sealed class ParticleEngine : IDisposable
     private float _width;
     private float _height;
 
-    private BitmapSource[] _shapeSprites = System.Array.Empty<BitmapSource>();
-    private BitmapSource[][] _starSprites = System.Array.Empty<BitmapSource[]>();
+    private BitmapSource[] _shapeSprites = Array.Empty<BitmapSource>();
+    private BitmapSource[][] _starSprites = Array.Empty<BitmapSource[]>();
 
     private Brush _backgroundBrush = Brushes.Transparent;
     private Brush? _backgroundGradient;
@@ -219,7 +219,7 @@ public sealed class ParticleEngine : IDisposable
     {
         // The petal outline reaches about 1.3·s above the centre and about 1.06·s sideways, so a
         // 2.8·s box holds it. For s = 5 that is a 14 px box with the centre at 7.
-        var box = (int)System.Math.Ceiling(2.8 * s);
+        var box = (int)Math.Ceiling(2.8 * s);
         using var surface = CreateSpriteSurface(box);
         var canvas = surface.Canvas;
         // Moves the origin to the middle of the box. RenderFalling draws the sprite at −half so it
@@ -239,7 +239,7 @@ public sealed class ParticleEngine : IDisposable
     {
         // The maple outline reaches at most about 1.11·r (1.0 × 1.08 × 1.03), which fits inside
         // half of 2.6·r.
-        var box = (int)System.Math.Ceiling(2.6 * s);
+        var box = (int)Math.Ceiling(2.6 * s);
         using var surface = CreateSpriteSurface(box);
         var canvas = surface.Canvas;
         canvas.Translate(box / 2f, box / 2f);
@@ -354,7 +354,7 @@ public sealed class ParticleEngine : IDisposable
                     Size = Random(3, 8),
                     BaseAlpha = Random(0.35, 0.9),
                     Amp = Random(0.2, 0.35),
-                    Phase = Random(0, System.Math.PI * 2),
+                    Phase = Random(0, Math.PI * 2),
                     Speed = Random(0.6, 2.0),
                     Tint = Rng.Next(_starSprites.Length),
                 });
@@ -373,7 +373,7 @@ public sealed class ParticleEngine : IDisposable
         }
 
         // Scales with area between 60 and 190. For example, 1280×720 gives 921,600 / 9000 ≈ 102.
-        var count = System.Math.Min(MaxParticles, System.Math.Max(60, (int)(_width * _height / 9000f)));
+        var count = Math.Min(MaxParticles, Math.Max(60, (int)(_width * _height / 9000f)));
 
         switch (_kind)
         {
@@ -388,7 +388,7 @@ public sealed class ParticleEngine : IDisposable
                         R = Random(1.3, 3.2),
                         Vy = Random(0.5, 1.9),
                         Vx = Random(-0.35, 0.35),
-                        Sw = Random(0, System.Math.PI * 2),
+                        Sw = Random(0, Math.PI * 2),
                         Ssp = Random(0.02, 0.07),
                     });
                 }
@@ -397,7 +397,7 @@ public sealed class ParticleEngine : IDisposable
             case ParticleKind.Spring:
                 // The y range starts one full height above the view, so about half the petals fall
                 // in later instead of all being visible at once.
-                foreach (var point in PlaceEvenly(System.Math.Max(50, (int)(count * 0.8)), -20, _width, -_height, _height))
+                foreach (var point in PlaceEvenly(Math.Max(50, (int)(count * 0.8)), -20, _width, -_height, _height))
                 {
                     _petals.Add(new Petal
                     {
@@ -409,14 +409,14 @@ public sealed class ParticleEngine : IDisposable
                         Vx = Random(-0.45, 0.25),
                         Rot = Random(0, 360),
                         Vr = Random(-3.2, 3.2),
-                        Sw = Random(0, System.Math.PI * 2),
+                        Sw = Random(0, Math.PI * 2),
                     });
                 }
                 break;
 
             case ParticleKind.Autumn:
                 // Leaves use 42% of the base count with a floor of 30, e.g. 102 → 42.
-                foreach (var point in PlaceEvenly(System.Math.Max(30, (int)(count * 0.42)), -30, _width, -_height, _height))
+                foreach (var point in PlaceEvenly(Math.Max(30, (int)(count * 0.42)), -30, _width, -_height, _height))
                 {
                     _leaves.Add(new Leaf
                     {
@@ -427,7 +427,7 @@ public sealed class ParticleEngine : IDisposable
                         Vx = Random(-0.8, 0.8),
                         Rot = Random(0, 360),
                         Vr = Random(-4.5, 4.5),
-                        Sw = Random(0, System.Math.PI * 2),
+                        Sw = Random(0, Math.PI * 2),
                     });
                 }
                 break;
@@ -485,7 +485,7 @@ public sealed class ParticleEngine : IDisposable
             snow.Sw += snow.Ssp;
             snow.Y += (float)snow.Vy;
             // Adds a sideways sway of up to ±0.6 px per step on top of the steady drift.
-            snow.X += (float)(snow.Vx + System.Math.Sin(snow.Sw) * 0.6);
+            snow.X += (float)(snow.Vx + Math.Sin(snow.Sw) * 0.6);
             // The 6 px margin is larger than the biggest radius (3.2), so a flake is fully hidden
             // before it is recycled.
             if (snow.Y > _height + 6)
@@ -512,9 +512,9 @@ public sealed class ParticleEngine : IDisposable
         {
             petal.Sw += 0.028;
             // Speeds up by 0.004 per step until Vmax, e.g. 0.5 → 1.5 takes 250 steps.
-            petal.Vy = System.Math.Min(petal.Vy + 0.004, petal.Vmax);
+            petal.Vy = Math.Min(petal.Vy + 0.004, petal.Vmax);
             petal.Y += (float)petal.Vy;
-            petal.X += (float)(petal.Vx + System.Math.Sin(petal.Sw) * 1.35);
+            petal.X += (float)(petal.Vx + Math.Sin(petal.Sw) * 1.35);
             petal.Rot += (float)petal.Vr;
             // The largest petal sprite is 23 px, half of which is 11.5, so a 16 px margin hides it
             // fully before it wraps.
@@ -524,7 +524,7 @@ public sealed class ParticleEngine : IDisposable
                 petal.X = Random(-20, _width);
                 // Speed is reset on respawn, so each pass starts slow again.
                 petal.Vy = Random(0.35, 0.8);
-                petal.Sw = Random(0, System.Math.PI * 2);
+                petal.Sw = Random(0, Math.PI * 2);
             }
 
             if (petal.X < -24)
@@ -544,12 +544,12 @@ public sealed class ParticleEngine : IDisposable
         {
             // 飘落感来自下坠速度的波动，而不是固定的正弦轨迹。
             leaf.Sw += 0.030;
-            var sway = System.Math.Sin(leaf.Sw);
+            var sway = Math.Sin(leaf.Sw);
             // Fall speed varies between 0.72 and 1.17 times Vy as the sway swings.
-            leaf.Y += (float)(leaf.Vy * (0.72 + 0.45 * System.Math.Abs(sway)));
+            leaf.Y += (float)(leaf.Vy * (0.72 + 0.45 * Math.Abs(sway)));
             // The drift factor runs from 0.6 to 1.4 at 0.7 times the sway rate, so drift and sway
             // do not repeat in step.
-            leaf.X += (float)(leaf.Vx * (0.6 + 0.8 * System.Math.Abs(System.Math.Cos(leaf.Sw * 0.7)))
+            leaf.X += (float)(leaf.Vx * (0.6 + 0.8 * Math.Abs(Math.Cos(leaf.Sw * 0.7)))
                               + sway * 1.7);
             leaf.Rot += (float)leaf.Vr;
             // The largest leaf sprite is ceil(2.6 × 7) = 19 px, so a 20 px margin hides it.
@@ -557,7 +557,7 @@ public sealed class ParticleEngine : IDisposable
             {
                 leaf.Y = -20;
                 leaf.X = Random(-30, _width);
-                leaf.Sw = Random(0, System.Math.PI * 2);
+                leaf.Sw = Random(0, Math.PI * 2);
             }
 
             if (leaf.X < -34)
@@ -576,12 +576,12 @@ public sealed class ParticleEngine : IDisposable
         foreach (var star in _stars)
         {
             // 当前 alpha 由 sin 波给出，再离散到预乘好的等级位图。
-            var alpha = (float)System.Math.Clamp(
-                star.BaseAlpha + star.Amp * System.Math.Sin(star.Phase), 0.1, 1);
+            var alpha = (float)Math.Clamp(
+                star.BaseAlpha + star.Amp * Math.Sin(star.Phase), 0.1, 1);
             // For example, alpha 0.6 gives round(13.8) = 14. The 0.1 floor means levels 0 and 1
             // are never chosen.
-            var level = (int)System.Math.Round(alpha * (StarAlphaLevels - 1));
-            level = System.Math.Clamp(level, 0, StarAlphaLevels - 1);
+            var level = (int)Math.Round(alpha * (StarAlphaLevels - 1));
+            level = Math.Clamp(level, 0, StarAlphaLevels - 1);
             // Size is half the side of the square, so stars are drawn at 6–16 px.
             var rect = new Rect(star.X - star.Size, star.Y - star.Size, star.Size * 2, star.Size * 2);
             dc.DrawImage(_starSprites[star.Tint][level], rect);
@@ -632,10 +632,10 @@ public sealed class ParticleEngine : IDisposable
     private void RenderFalling<T>(
         DrawingContext dc,
         IReadOnlyList<T> particles,
-        System.Func<T, int> spriteSelector,
-        System.Func<T, float> rotSelector,
-        System.Func<T, float> xSelector,
-        System.Func<T, float> ySelector)
+        Func<T, int> spriteSelector,
+        Func<T, float> rotSelector,
+        Func<T, float> xSelector,
+        Func<T, float> ySelector)
     {
         foreach (var particle in particles)
         {
@@ -658,12 +658,12 @@ public sealed class ParticleEngine : IDisposable
     {
         // The 1-unit floor keeps the cell division finite when the area is empty, as before the
         // first Resize.
-        var w = System.Math.Max(1f, x1 - x0);
-        var h = System.Math.Max(1f, y1 - y0);
+        var w = Math.Max(1f, x1 - x0);
+        var h = Math.Max(1f, y1 - y0);
         // Columns are chosen so cells are roughly square. For 86 points in 1280×720: sqrt(152.9) →
         // 12 columns and 8 rows, 96 cells, so the last row is only partly filled.
-        var cols = System.Math.Max(1, (int)System.Math.Round(System.Math.Sqrt(count * w / h)));
-        var rows = System.Math.Max(1, (int)System.Math.Ceiling((double)count / cols));
+        var cols = Math.Max(1, (int)Math.Round(Math.Sqrt(count * w / h)));
+        var rows = Math.Max(1, (int)Math.Ceiling((double)count / cols));
         var points = new List<(float, float)>(count);
         for (var row = 0; row < rows; row++)
         {
@@ -687,7 +687,7 @@ public sealed class ParticleEngine : IDisposable
             (points[i], points[j]) = (points[j], points[i]);
         }
 
-        return points.GetRange(0, System.Math.Min(count, points.Count));
+        return points.GetRange(0, Math.Min(count, points.Count));
     }
 
     /// <summary>
@@ -709,8 +709,8 @@ public sealed class ParticleEngine : IDisposable
     /// </summary>
     private void ReleaseSprites()
     {
-        _shapeSprites = System.Array.Empty<BitmapSource>();
-        _starSprites = System.Array.Empty<BitmapSource[]>();
+        _shapeSprites = Array.Empty<BitmapSource>();
+        _starSprites = Array.Empty<BitmapSource[]>();
     }
 
     public void Dispose() => ReleaseSprites();
