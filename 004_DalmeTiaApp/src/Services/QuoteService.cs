@@ -78,12 +78,12 @@ public sealed class QuoteService : IQuoteService
     /// <summary>设置刷新间隔（带取值范围校验），变化时持久化并广播。</summary>
     public void SetRefreshInterval(int seconds)
     {
-        int v = Math.Clamp(seconds, MinIntervalSeconds, MaxIntervalSeconds);
+        int clamped = Math.Clamp(seconds, MinIntervalSeconds, MaxIntervalSeconds);
         // An unchanged clamped value skips both the save and the event, so repeated writes of the
         // same value are free.
-        if (v == _interval) return;
+        if (clamped == _interval) return;
 
-        _interval = v;
+        _interval = clamped;
         Save();
         RefreshIntervalChanged?.Invoke(this, EventArgs.Empty);
     }
