@@ -200,11 +200,19 @@ public static class ShellExtensionInventory
         }
         // On a miss the registry scan runs outside the lock so other keys are not blocked. Two
         // callers missing on the same key may both scan, and the later write wins.
+        return ScanAndStore(key, selection);
+    }
+
+    /// <summary>
+    /// Scans outside the lock and stores the result under the key. A scan that began before the
+    /// last clear may hold outdated data, so it is returned but not stored.
+    /// </summary>
+    private static ShellExtensionInventorySnapshot ScanAndStore(string key, ShellSelectionDescriptor selection)
+    {
         var startedAt = DateTime.UtcNow;
         var snap = GetSnapshot(selection);
         lock (CacheGate)
         {
-            // A scan that began before the last clear may hold outdated data, so it is not stored.
             if (startedAt < _lastInvalidateUtc) return snap;
             // The cache size is bounded by dropping every entry once 32 keys exist, not by
             // evicting single entries.
@@ -236,14 +244,7 @@ public static class ShellExtensionInventory
     {
         try
         {
-            var startedAt = DateTime.UtcNow;
-            var snap = GetSnapshot(selection);
-            lock (CacheGate)
-            {
-                if (startedAt < _lastInvalidateUtc) return;
-                if (Cache.Count >= 32) Cache.Clear();
-                Cache[key] = (snap, DateTime.UtcNow);
-            }
+            ScanAndStore(key, selection);
         }
         catch
         {
