@@ -56,10 +56,10 @@ public sealed class BandizipService
     {
         var arguments = new StringBuilder("c -y ");
         arguments.Append(sevenZip ? "-fmt:7z " : "-fmt:zip ");
-        arguments.Append(Quote(archivePath));
+        arguments.Append(ProcessLauncher.QuotePath(archivePath));
         foreach (var source in sources)
         {
-            arguments.Append(' ').Append(Quote(source));
+            arguments.Append(' ').Append(ProcessLauncher.QuotePath(source));
         }
 
         using var process = Process.Start(Console(arguments.ToString(), Path.GetDirectoryName(archivePath)));
@@ -75,14 +75,14 @@ public sealed class BandizipService
     /// <summary>打开 Bandizip 的新建压缩包对话框，预填目标与文件。</summary>
     public void ShowNewArchiveDialog(string archivePath, IReadOnlyList<string> sources)
     {
-        var arguments = "a " + Quote(archivePath) + string.Concat(sources.Select(s => " " + Quote(s)));
+        var arguments = "a " + ProcessLauncher.QuotePath(archivePath) + string.Concat(sources.Select(s => " " + ProcessLauncher.QuotePath(s)));
         using var _ = Process.Start(new ProcessStartInfo(GuiPath, arguments) { UseShellExecute = false });
     }
 
     /// <summary>用 Bandizip 查看压缩包。</summary>
     public void OpenInBandizip(string archivePath)
     {
-        using var _ = Process.Start(new ProcessStartInfo(GuiPath, Quote(archivePath)) { UseShellExecute = false });
+        using var _ = Process.Start(new ProcessStartInfo(GuiPath, ProcessLauncher.QuotePath(archivePath)) { UseShellExecute = false });
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ public sealed class BandizipService
             ExtractMode.ToNamedFolder => "-target:name ",
             _ => string.Empty,
         };
-        var startInfo = Console($"x -y {target}-o:{Quote(targetFolder)} {Quote(archivePath)}", targetFolder);
+        var startInfo = Console($"x -y {target}-o:{ProcessLauncher.QuotePath(targetFolder)} {ProcessLauncher.QuotePath(archivePath)}", targetFolder);
         startInfo.RedirectStandardOutput = true;
         startInfo.RedirectStandardError = true;
         return Process.Start(startInfo);
@@ -112,9 +112,6 @@ public sealed class BandizipService
             CreateNoWindow = true,
             WorkingDirectory = workingDirectory ?? string.Empty,
         };
-
-    /// <summary>给路径加引号；以反斜杠结尾（如 "D:\"）时多补一个，免得结尾的 " 被当成转义。</summary>
-    private static string Quote(string value) => "\"" + (value.EndsWith('\\') ? value + "\\" : value) + "\"";
 
     private static bool IsUsable(string? folder) =>
         folder is not null && File.Exists(Path.Combine(folder, "Bandizip.exe")) && File.Exists(Path.Combine(folder, "bz.exe"));

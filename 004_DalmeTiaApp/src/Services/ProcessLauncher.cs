@@ -28,6 +28,17 @@ public sealed class ProcessLauncher
         _windowsTerminalPath = candidates.FirstOrDefault(File.Exists);
     }
 
+    /// <summary>给路径加引号；驱动器根（"C:\"）会让命令行把 "\\" 后的 " 当成转义，
+    /// 整个参数被吞掉，所以此时多补一个反斜杠让最后一个 " 前是偶数个反斜杠。</summary>
+    public static string QuotePath(string path)
+    {
+        // Example: "C:\" becomes "C:\\" inside quotes, so the closing quote follows an even number
+        // of backslashes and still ends the argument. "D:\data" is quoted unchanged. Any path
+        // ending in a backslash is doubled, not only drive roots.
+        var escaped = path.EndsWith('\\') ? path + "\\" : path;
+        return "\"" + escaped + "\"";
+    }
+
     /// <summary>
     /// 经由外壳启动；<paramref name="asAdmin"/> 时用 runas 请求提权，用户在 UAC 中拒绝会抛出
     /// <see cref="System.ComponentModel.Win32Exception"/>。

@@ -1526,22 +1526,11 @@ public partial class BrowserViewModel : ObservableObject, IDisposable
 
         return fileName switch
         {
-            "cmd.exe" => "/k cd /d " + QuotePath(path), // /k 会在出错后留下窗口可见
+            "cmd.exe" => "/k cd /d " + ProcessLauncher.QuotePath(path), // /k 会在出错后留下窗口可见
             "powershell.exe" => $"-NoExit -Command \"Set-Location -LiteralPath '{path.Replace("'", "''")}'\"",
-            "wt.exe" => "-d " + QuotePath(path),
+            "wt.exe" => "-d " + ProcessLauncher.QuotePath(path),
             _ => null
         };
-    }
-
-    /// <summary>给路径加引号；驱动器根（"C:\"）会让命令行把 "\\" 后的 " 当成转义，
-    /// 整个参数被吞掉，所以此时多补一个反斜杠让最后一个 " 前是偶数个反斜杠。</summary>
-    private static string QuotePath(string path)
-    {
-        // Example: "C:\" becomes "C:\\" inside quotes, so the closing quote follows an even number
-        // of backslashes and still ends the argument. "D:\data" is quoted unchanged. Any path
-        // ending in a backslash is doubled, not only drive roots.
-        var escaped = path.EndsWith('\\') ? path + "\\" : path;
-        return "\"" + escaped + "\"";
     }
 
     [RelayCommand(CanExecute = nameof(CanProperties))]
