@@ -427,6 +427,7 @@ internal static class Program
         }
 
         IntPtr menu = IntPtr.Zero;
+        FoundItem? found = null;
         try
         {
             var init = (IShellExtInit)instance;
@@ -443,7 +444,6 @@ internal static class Program
             if (hrQuery < 0)
             {
                 Console.Error.WriteLine("QueryContextMenu 失败 " + clsid + " 0x" + hrQuery.ToString("X8"));
-                DestroyMenu(menu);
                 return null;
             }
 
@@ -481,15 +481,19 @@ internal static class Program
                 }
             }
 
-            // A found item takes the menu along and it is destroyed once the item is used.
-            if (exact == null && ciMatch == null) DestroyMenu(menu);
-            return exact ?? ciMatch;
+            found = exact ?? ciMatch;
+            return found;
         }
         catch (Exception ex)
         {
             Console.Error.WriteLine("激活异常 " + clsid + ": " + ex.Message);
-            if (menu != IntPtr.Zero) DestroyMenu(menu);
             return null;
+        }
+        finally
+        {
+            // A found item takes the menu along and it is destroyed once the item is used; on no
+            // match or any failure it is destroyed here.
+            if (found == null && menu != IntPtr.Zero) DestroyMenu(menu);
         }
     }
 
