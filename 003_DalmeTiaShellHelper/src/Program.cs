@@ -455,6 +455,7 @@ internal static class Program
             // An exact match after normalization wins, and the last one wins if there are several.
             // Otherwise the first case-insensitive match is used.
             FoundItem? exact = null, ciMatch = null;
+            string targetNorm = NormalizeForMatch(targetText);
             int count = GetMenuItemCount(menu);
             for (uint i = 0; i < count; i++)
             {
@@ -470,7 +471,6 @@ internal static class Program
                 // menu that instance built.
                 var candidate = new FoundItem { Menu = cm, PopupMenu = menu, RelativeOffset = id - IdFirst, Text = text };
                 string candidateNorm = NormalizeForMatch(text);
-                string targetNorm = NormalizeForMatch(targetText);
                 if (candidateNorm == targetNorm)
                 {
                     exact = candidate;
