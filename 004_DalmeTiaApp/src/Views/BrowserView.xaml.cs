@@ -2403,26 +2403,7 @@ namespace DalmeTia.App.Views
                 };
             }
 
-            if (node.IsNativeLazySubMenu)
-            {
-                // As below, the collapsed placeholder makes WPF draw the item as a submenu.
-                var placeholder = new Separator { Visibility = Visibility.Collapsed };
-                item.Items.Add(placeholder);
-                item.SubmenuOpened += (_, _) =>
-                {
-                    // Native children are appended only when the builder reports that it expanded
-                    // the submenu.
-                    if (builder is not null && builder.EnsureSubMenuExpanded(node))
-                    {
-                        foreach (var child in node.Children)
-                        {
-                            item.Items.Add(BuildMenuItem(child, builder));
-                        }
-                        item.Items.Remove(placeholder);
-                    }
-                };
-            }
-            else if (node.IsManagedLazySubMenu)
+            if (node.IsNativeLazySubMenu || node.IsManagedLazySubMenu)
             {
                 // The collapsed placeholder gives the item a child so WPF draws it as a submenu.
                 // It is removed after the first real expansion.
@@ -2431,8 +2412,10 @@ namespace DalmeTia.App.Views
                 var expanded = false;
                 item.SubmenuOpened += (_, _) =>
                 {
-                    // Children are built only on the first opening. Later openings reuse them.
-                    if (expanded)
+                    // Children are built only on the first expansion. Later openings reuse them.
+                    // Native children exist only once the builder reports that it expanded the
+                    // submenu.
+                    if (expanded || (node.IsNativeLazySubMenu && (builder is null || !builder.EnsureSubMenuExpanded(node))))
                     {
                         return;
                     }
