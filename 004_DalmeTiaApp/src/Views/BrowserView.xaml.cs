@@ -2413,9 +2413,10 @@ namespace DalmeTia.App.Views
                 item.SubmenuOpened += (_, _) =>
                 {
                     // Children are built only on the first expansion. Later openings reuse them.
-                    // Native children exist only once the builder reports that it expanded the
-                    // submenu.
-                    if (expanded || (node.IsNativeLazySubMenu && (builder is null || !builder.EnsureSubMenuExpanded(node))))
+                    // A native node not yet expanded gets children only once the builder reports
+                    // that it expanded the submenu; one expanded in an earlier menu (cache hit)
+                    // already holds them.
+                    if (expanded || (node.IsNativeLazySubMenu && !node.IsLazyExpanded && (builder is null || !builder.EnsureSubMenuExpanded(node))))
                     {
                         return;
                     }
